@@ -1036,7 +1036,7 @@ namespace WinTorravo
             string deckel = !en.DeckelDa ? T("Nicht vorhanden")
                 : dw.DeckelZu == 1 ? Sprache.T("Zu seit {0}", Dauer(DateTime.Now - dw.DeckelSeit))
                 : dw.DeckelZu == 0 ? T("Offen") : T("Unbekannt");
-            string bild = en.ExterneBildschirme == 1 ? T("")
+            string bild = en.ExterneBildschirme == 1 ? T("1 externer Bildschirm")
                 : en.ExterneBildschirme == 0 ? T("keine externen Bildschirme")
                 : Sprache.T("{0} externe Bildschirme", en.ExterneBildschirme);
             return deckel + " · " + bild;

@@ -1,10 +1,36 @@
 using System;
 using System.Globalization;
+using System.Reflection;
 using System.ServiceProcess;
 using System.Windows.Forms;
 
 namespace WinTorravo
 {
+    // Einstieg: dieselbe Exe ist Tray, Dienst, Installer und Update-Prüfer.
+    public static class Programm
+    {
+        // Der Aufruf dieses Prozesses, für die Teile, die seine Schalter lesen.
+        internal static Aufruf Aufruf = new Aufruf();
+
+        public static string Version
+        { get { return Assembly.GetExecutingAssembly().GetName().Version.ToString(4); } }
+
+        public static string VersionKurz
+        { get { return Assembly.GetExecutingAssembly().GetName().Version.ToString(3); } }
+
+        [STAThread]
+        static int Main(string[] args)
+        {
+            Aufruf a = Aufruf = Aufruf.Lies(args);
+            Protokoll.Ausfuehrlich = a.Ausfuehrlich;
+            switch (a.Modus)
+            {
+                default:
+                    return 0;
+            }
+        }
+    }
+
     // Der Aufruf des Programms mit seinen Schaltern, an einer Stelle gelesen.
     public class Aufruf
     {

@@ -40,6 +40,9 @@ namespace WinTorravo
             return 5;
         }
 
+        public const int MOD_ALT = 0x1, MOD_CONTROL = 0x2, MOD_SHIFT = 0x4, MOD_WIN = 0x8, MOD_NOREPEAT = 0x4000;
+        public const int SM_CXSMICON = 49;
+
         [DllImport("user32.dll")]
         public static extern int GetSystemMetrics(int n);
 

@@ -1557,10 +1557,10 @@ namespace WinTorravo
             return s.ToString();
         }
 
-        public static string Volltext(Supportdaten d, List<Telefonzeile> z)
+        public static string Volltext(Supportdaten d, List<Telefonzeile> zeilen)
         {
             StringBuilder s = new StringBuilder();
-            s.Append(Text(d, z));
+            s.Append(Text(d, zeilen));
             s.AppendLine();
             Abschnitt(s, T("Netzwerkadapter"));
             foreach (Verbindung v in d.Netz)

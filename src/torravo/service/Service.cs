@@ -105,7 +105,7 @@ namespace WinTorravo
         {
             try
             {
-                if (!konfig.TouchBeimStartWiederAn || konfig.Touch == freigabe.aus) return;
+                if (!konfig.TouchBeimStartWiederAn || konfig.Touch == Schalter.Aus) return;
                 var dev = Touch.Finde();
                 if (dev == null || !dev.Deaktiviert) return;
                 string fehler = Touch.Schalte(true);
@@ -276,7 +276,7 @@ namespace WinTorravo
 
                 case "touch.set":
                 {
-                    if (konfig.Touch == freigabe.aus || !konfig.Darf("touch"))
+                    if (konfig.Touch == Schalter.Aus || !konfig.Darf("touch"))
                         return Rohr.Antwort(false, "nicht freigeschaltet");
                     bool an = Rohr.Bool(a, "an");
                     string fehler = MitZeit(() => Touch.Schalte(an), 30000);
@@ -292,7 +292,7 @@ namespace WinTorravo
 
                 case "intune.sync":
                 {
-                    if (konfig.Intune == freigabe.aus || !konfig.Darf("intune"))
+                    if (konfig.Intune == Schalter.Aus || !konfig.Darf("intune"))
                         return Rohr.Antwort(false, "nicht freigeschaltet");
                     string fehler = MitZeit(Verwaltung.IntuneSyncSystem, 30000);
                     return Rohr.Antwort(fehler.Length == 0, fehler);
@@ -300,7 +300,7 @@ namespace WinTorravo
 
                 case "mecm.trigger":
                 {
-                    if (konfig.Mecm == freigabe.aus || !konfig.Darf("mecm"))
+                    if (konfig.Mecm == Schalter.Aus || !konfig.Darf("mecm"))
                         return Rohr.Antwort(false, "nicht freigeschaltet");
                     string zeitplan = Rohr.Text(a, "zeitplan");
                     bool erlaubt = false;
@@ -313,7 +313,7 @@ namespace WinTorravo
 
                 case "gpupdate.computer":
                 {
-                    if (konfig.Gpupdate == freigabe.aus || !konfig.Darf("gpupdate"))
+                    if (konfig.Gpupdate == Schalter.Aus || !konfig.Darf("gpupdate"))
                         return Rohr.Antwort(false, "nicht freigeschaltet");
                     string fehler = MitZeit(() => Verwaltung.Gpupdate(true, konfig.GpupdateErzwingen), 200000);
                     return Rohr.Antwort(fehler.Length == 0, fehler);
@@ -321,7 +321,7 @@ namespace WinTorravo
 
                 case "energie.deckel":
                 {
-                    if (konfig.Energie == freigabe.aus) return Rohr.Antwort(false, "nicht freigeschaltet");
+                    if (konfig.Energie == Schalter.Aus) return Rohr.Antwort(false, "nicht freigeschaltet");
                     string modus = Rohr.Text(a, "modus");
                     if (modus == "weiterlaufen" && !konfig.Darf("energie"))
                         return Rohr.Antwort(false, "nicht freigeschaltet");
