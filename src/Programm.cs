@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.Reflection;
+using System.Threading;
 using System.ServiceProcess;
 using System.Windows.Forms;
 
@@ -26,8 +27,31 @@ namespace WinTorravo
             switch (a.Modus)
             {
                 default:
-                    return 0;
+                    return TrayStarten(a);
             }
+        }
+
+        // Ein Tray je Sitzung; -bild und -bericht enden von selbst und dürfen daneben laufen.
+        static int TrayStarten(Aufruf a)
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            bool neu;
+            using (Mutex einer = new Mutex(true, @"Local\Win-TorraVo.Tray", out neu))
+            {
+                if (!neu && a.Bild.Length == 0 && a.Bericht.Length == 0) return 0;
+                try
+                {
+                    using (Tray t = new Tray(a)) Application.Run(t);
+                }
+                catch (Exception e)
+                {
+                    Protokoll.Fehler("Tray", e);
+                    if (!a.Still) MessageBox.Show(e.Message, "Win-TorraVo", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    return 1;
+                }
+            }
+            return 0;
         }
     }
 
