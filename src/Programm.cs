@@ -1,7 +1,9 @@
 using System;
 using System.Globalization;
+using System.IO;
 using System.Reflection;
 using System.ServiceProcess;
+using System.Text;
 using System.Windows.Forms;
 
 namespace WinTorravo
@@ -25,9 +27,77 @@ namespace WinTorravo
             Protokoll.Ausfuehrlich = a.Ausfuehrlich;
             switch (a.Modus)
             {
+                case "dienst": return Dienst.Starte(a);
+                case "konsole": return Dienst.Konsole(a);
+                case "einrichten": return Einrichtung.Einrichten(a);
+                case "entfernen": return Einrichtung.Entfernen(a);
+                case "beenden": return Einrichtung.Beenden(a);
+                case "autostart": return Einrichtung.Autostart(a);
+                case "autostart-weg": return Einrichtung.AutostartWeg(a);
+                case "starten": return Einrichtung.Starten(a);
+                case "erhoeht": return Erhoeht(a);
+                case "update-pruefen": return UpdatePruefen(a);
                 default:
                     return 0;
             }
+        }
+
+        // -erhoeht <befehl>: was der Tray ohne Dienst über die UAC-Abfrage ausführt.
+        // Der Ausgangscode ist der, den Erhoehung.Grund erklärt.
+        internal static int Erhoeht(Aufruf a)
+        {
+            Protokoll.Oeffne(Erhoehung.Protokollpfad);
+            Protokoll.Info("Erhöht: " + a.Befehl + ", Version " + Version);
+            // Dieselbe Freigabe wie im Dienst
+            Konfig k = Konfig.LiesGeschuetzt();
+            string fehler;
+            switch (a.Befehl)
+            {
+                case "touch-ein":
+                case "touch-aus":
+                    fehler = k.Touch == Schalter.Aus || !k.Darf("touch") ? "nicht freigeschaltet"
+                        : Touch.Schalte(a.Befehl == "touch-ein");
+                    break;
+                case "intune-sync":
+                    fehler = k.Intune == Schalter.Aus || !k.Darf("intune") ? "nicht freigeschaltet"
+                        : Verwaltung.IntuneSyncSystem();
+                    break;
+                default:
+                    Protokoll.Warn("Unbekannter Befehl: " + a.Befehl);
+                    return Erhoehung.UNBEKANNT;
+            }
+            int code = Erhoehung.Code(fehler);
+            Protokoll.Info(a.Befehl + ": " + (fehler.Length > 0 ? fehler : "ok") + ", Exitcode " + code);
+            return code;
+        }
+
+        // Ausgangscodes von -update-pruefen: die Entscheidung, 4 abgelehnt, 5 Datei nicht lesbar.
+        internal static readonly string[] ENTSCHEIDUNGEN = { "aktuell", "neuer", "ring", "veraltet" };
+
+        // -update-pruefen <datei> [-zuletzt <zeit>] [-ring <1..100>]: prüft ein Manifest wie der Dienst.
+        internal static int UpdatePruefen(Aufruf a)
+        {
+            Protokoll.Oeffne(Path.Combine(Path.GetTempPath(), "win-torravo-update-pruefen.log"));
+            string text = null, fehler = "", antwort;
+            int code;
+            try { text = File.ReadAllText(a.Datei, Encoding.UTF8); }
+            catch (Exception e) { fehler = e.Message; }
+            if (text == null) { antwort = "nicht lesbar: " + fehler; code = 5; }
+            else
+            {
+                int ring = a.Ring > 0 ? a.Ring : Manifest.Ring();
+                Manifest m;
+                string e = Aktualisierung.Entscheide(text, a.Zuletzt, ring, out m, out fehler);
+                if (m == null) { antwort = "abgelehnt: " + fehler; code = 4; }
+                else
+                {
+                    antwort = e + " " + Manifest.Text4(m.Version) + " (Ring " + ring + ", Rollout " + m.RolloutProzent + " %)";
+                    code = Array.IndexOf(ENTSCHEIDUNGEN, e);
+                }
+            }
+            Console.WriteLine(antwort);
+            Protokoll.Info("Update prüfen " + a.Datei + ": " + antwort + ", Exitcode " + code);
+            return code;
         }
     }
 

@@ -1,9 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Diagnostics;
 using System.IO;
+using System.Net;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 using System.Web.Script.Serialization;
 using Microsoft.Win32;
 
@@ -201,6 +204,10 @@ namespace WinTorravo
             new string[] { "update-2026", "<RSAKeyValue><Modulus>PUBLIC_KEY_PLACEHOLDER</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>" },
             new string[] { "update-2026r", "<RSAKeyValue><Modulus>PUBLIC_KEY_PLACEHOLDER</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>" },
         };
+        // Woher der Dienst das Manifest liest, sein Kanal und die Rechner seiner Adressen.
+        public const string QUELLE = "https://www.ixretor.example/win-torravo/update/stable.json";
+        public const string KANAL = "stable";
+        public static readonly string[] RECHNER = new string[] { "www.ixretor.example" };
         private static readonly CultureInfo INV = CultureInfo.InvariantCulture;
         public static readonly bool PRUEFBAU = false;
 
@@ -261,5 +268,183 @@ namespace WinTorravo
             return true;
         }
         private static string Kurz(string s) { s = s ?? ""; return s.Length <= 60 ? s : s.Substring(0, 60) + "…"; }
+    }
+
+    // Der Updater des Dienstes: prüft beim Start und dann in Abständen das Manifest der Quelle
+    // und installiert im Modus „auto“ eine neuere Version mit msiexec.
+    internal class Aktualisierung
+    {
+        const int PAUSE_MS = 6 * 3600 * 1000;
+        const int NETZ_MS = 30000;
+        static readonly CultureInfo INV = CultureInfo.InvariantCulture;
+
+        readonly object schloss = new object();
+        readonly AutoResetEvent wecker = new AutoResetEvent(false);
+        Thread faden;
+        volatile bool laeuft;
+        string stand = "aktuell", neu = "", text = "", modus = "", schluessel = "", geprueft = "";
+
+        // Der geschützte Ordner für die MSI und die Zeit des zuletzt installierten Manifests.
+        static string Ordner { get { return Path.Combine(Konfig.Ordner, "update"); } }
+        static string ZuletztDatei { get { return Path.Combine(Ordner, "zuletzt.txt"); } }
+
+        public void Start()
+        {
+            laeuft = true;
+            faden = new Thread(delegate()
+            {
+                while (laeuft)
+                {
+                    try { Pruefe(); }
+                    catch (Exception e) { Protokoll.Fehler("Update", e); Setze("fehler", "", e.Message); }
+                    wecker.WaitOne(PAUSE_MS);
+                }
+            });
+            faden.IsBackground = true;
+            faden.Name = "Update";
+            faden.Start();
+        }
+
+        public void Stop()
+        {
+            laeuft = false;
+            wecker.Set();
+        }
+
+        public void Jetzt() { wecker.Set(); }
+
+        public Dictionary<string, object> Status()
+        {
+            lock (schloss)
+            {
+                Dictionary<string, object> d = Rohr.Antwort(true, text);
+                d["stand"] = stand;
+                d["neu"] = neu;
+                d["quelle"] = Manifest.QUELLE;
+                d["modus"] = modus;
+                d["schluessel"] = schluessel;
+                d["geprueft"] = geprueft;
+                return d;
+            }
+        }
+
+        void Setze(string st, string version, string t)
+        {
+            lock (schloss) { stand = st; neu = version; text = t; }
+        }
+
+        // Prüft das Manifest gegen Kanal und Rechnerliste und entscheidet; leer, wenn es abgelehnt ist.
+        public static string Entscheide(string manifest, DateTime zuletztUtc, int ring, out Manifest m, out string fehler)
+        {
+            m = Manifest.Lies(manifest, Manifest.KANAL, Manifest.RECHNER, out fehler);
+            return m == null ? "" : Manifest.Entscheide(m, new Version(Programm.Version), zuletztUtc, ring);
+        }
+
+        void Pruefe()
+        {
+            Konfig k = Konfig.LiesGeschuetzt();
+            string md = k.Darf("update") ? k.UpdateModus : "auto";
+            lock (schloss) { modus = md; geprueft = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", INV); }
+            if (Lizenz.ERZWINGEN && !Lizenz.Hat("update")) { Setze("aus", "", "Updates abgeschaltet (Lizenz)"); return; }
+            if (md == "off") { Setze("aus", "", "Updates abgeschaltet"); return; }
+
+            string fehler;
+            byte[] roh = Lade(Manifest.QUELLE, Manifest.HOECHSTENS_BYTES + 1, null, out fehler);
+            Manifest m = null;
+            string e = roh == null ? "" : Entscheide(Encoding.UTF8.GetString(roh), Zuletzt(), Manifest.Ring(), out m, out fehler);
+            lock (schloss) schluessel = m == null ? "" : m.SchluesselId;
+            if (m == null)
+            {
+                Protokoll.Warn("Update: " + fehler);
+                Setze("fehler", "", fehler);
+                return;
+            }
+            string version = Manifest.Text4(m.Version);
+            Protokoll.Info("Update: " + e + " " + version + " (" + md + ")");
+            if (e != "neuer") { Setze("aktuell", "", e == "aktuell" ? "" : e); return; }
+            if (md == "notify") { Setze("verfuegbar", version, ""); return; }
+
+            Setze("laedt", version, "");
+            string msi = Path.Combine(Ordner, "Win-TorraVo-" + version + ".msi");
+            try
+            {
+                Directory.CreateDirectory(Ordner);
+                Ordnerschutz.Unterordner(Ordner);
+            }
+            catch (Exception ex) { Setze("fehler", version, "Ordner nicht geschützt: " + ex.Message); return; }
+            if (Lade(m.Msi, m.Groesse, msi, out fehler) == null)
+            {
+                Protokoll.Warn("Update laden: " + fehler);
+                Setze("fehler", version, fehler);
+                return;
+            }
+            string sha;
+            using (FileStream f = File.OpenRead(msi))
+            using (SHA256 h = SHA256.Create())
+                sha = BitConverter.ToString(h.ComputeHash(f)).Replace("-", "").ToLowerInvariant();
+            if (new FileInfo(msi).Length != m.Groesse || sha != m.Sha256)
+            {
+                File.Delete(msi);
+                Protokoll.Warn("Update: Größe oder SHA-256 der MSI passt nicht");
+                Setze("fehler", version, "SHA-256 ungültig");
+                return;
+            }
+            Setze("bereit", version, "");
+            File.WriteAllText(ZuletztDatei, m.Veroeffentlicht.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", INV));
+            ProcessStartInfo si = new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "msiexec.exe"),
+                "/i \"" + msi + "\" /qn /norestart /l*v \"" + Path.Combine(Ordner, "msiexec.log") + "\"");
+            si.UseShellExecute = false;
+            si.CreateNoWindow = true;
+            using (Process.Start(si)) { }
+            Protokoll.Info("Update " + version + ": msiexec gestartet");
+            Setze("installiert", version, "");
+        }
+
+        // Die Veröffentlichungszeit des zuletzt installierten Manifests, sonst DateTime.MinValue.
+        static DateTime Zuletzt()
+        {
+            DateTime z;
+            try
+            {
+                if (File.Exists(ZuletztDatei) && DateTime.TryParseExact(File.ReadAllText(ZuletztDatei).Trim(), "yyyy-MM-dd'T'HH:mm:ss'Z'",
+                    INV, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out z)) return z;
+            }
+            catch (Exception e) { Protokoll.Warn("Update: " + e.Message); }
+            return DateTime.MinValue;
+        }
+
+        // Lädt höchstens „hoechstens“ Bytes ohne Umleitung, in den Speicher oder in die Datei „ziel“.
+        // null mit fehler, wenn es nicht klappt oder mehr kommt.
+        static byte[] Lade(string adresse, long hoechstens, string ziel, out string fehler)
+        {
+            fehler = "";
+            try
+            {
+                HttpWebRequest r = (HttpWebRequest)WebRequest.Create(adresse);
+                r.AllowAutoRedirect = false;
+                r.Timeout = NETZ_MS;
+                r.ReadWriteTimeout = NETZ_MS;
+                r.UserAgent = Manifest.PRODUKT + "/" + Programm.Version;
+                using (HttpWebResponse a = (HttpWebResponse)r.GetResponse())
+                {
+                    if (a.StatusCode != HttpStatusCode.OK) { fehler = "HTTP " + (int)a.StatusCode; return null; }
+                    using (Stream s = a.GetResponseStream())
+                    using (Stream aus = ziel == null ? (Stream)new MemoryStream() : File.Create(ziel))
+                    {
+                        byte[] puffer = new byte[65536];
+                        long gesamt = 0;
+                        int n;
+                        while ((n = s.Read(puffer, 0, puffer.Length)) > 0)
+                        {
+                            gesamt += n;
+                            if (gesamt > hoechstens) { fehler = "Antwort größer als erwartet"; return null; }
+                            aus.Write(puffer, 0, n);
+                        }
+                        return ziel == null ? ((MemoryStream)aus).ToArray() : new byte[0];
+                    }
+                }
+            }
+            catch (Exception e) { fehler = e.Message; return null; }
+        }
     }
 }
