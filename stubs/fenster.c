@@ -2,6 +2,7 @@
    Mauszeiger und Bildschirmgröße kommen vom X-Server ($DISPLAY), sonst gibt es kein Fenstersystem. */
 #include "stub.h"
 #include <dlfcn.h>
+#include <pthread.h>
 #include <stdio.h>
 #include <stdlib.h>
 
@@ -13,7 +14,9 @@
 typedef struct { int x, y; } POINT;
 typedef struct { int l, t, r, b; } RECT;
 
-/* libX11 wird erst bei Bedarf geladen; ohne X-Server bleibt die Anzeige leer. */
+/* libX11 wird erst bei Bedarf geladen; ohne X-Server bleibt die Anzeige leer.
+   Die eigene Verbindung wird nur unter der Sperre benutzt. */
+static pthread_mutex_t sperre = PTHREAD_MUTEX_INITIALIZER;
 static void *anzeige;
 static void *(*x_open)(const char *);
 static unsigned long (*x_wurzel)(void *);
@@ -35,11 +38,19 @@ static void *x11(void)
     return anzeige;
 }
 
+static int bildschirm(int hoehe)
+{
+    pthread_mutex_lock(&sperre);
+    int n = !x11() ? 0 : hoehe ? x_hoehe(anzeige, 0) : x_breite(anzeige, 0);
+    pthread_mutex_unlock(&sperre);
+    return n;
+}
+
 EXPORT int GetSystemMetrics(int n)
 {
     switch (n) {
-    case 0: case 78: return x11() ? x_breite(anzeige, 0) : 0;   /* SM_CXSCREEN, SM_CXVIRTUALSCREEN */
-    case 1: case 79: return x11() ? x_hoehe(anzeige, 0) : 0;    /* SM_CYSCREEN, SM_CYVIRTUALSCREEN */
+    case 0: case 78: return bildschirm(0);                      /* SM_CXSCREEN, SM_CXVIRTUALSCREEN */
+    case 1: case 79: return bildschirm(1);                      /* SM_CYSCREEN, SM_CYVIRTUALSCREEN */
     case 11: case 12: case 13: case 14: return 32;              /* Symbol, Mauszeiger */
     case 19: return 1;                                          /* SM_MOUSEPRESENT */
     case 43: return 3;                                          /* SM_CMOUSEBUTTONS */
@@ -56,7 +67,10 @@ EXPORT BOOL GetCursorPos(POINT *p)
     unsigned long w, k;
     int x, y, fx, fy;
     unsigned maske;
-    if (!p || !x11() || !x_zeiger(anzeige, x_wurzel(anzeige), &w, &k, &x, &y, &fx, &fy, &maske)) {
+    pthread_mutex_lock(&sperre);
+    int ok = p && x11() && x_zeiger(anzeige, x_wurzel(anzeige), &w, &k, &x, &y, &fx, &fy, &maske);
+    pthread_mutex_unlock(&sperre);
+    if (!ok) {
         FEHLER(ERROR_ACCESS_DENIED);                            /* wie auf einem nicht sichtbaren Desktop */
         return FALSE;
     }
