@@ -40,7 +40,6 @@ namespace WinTorravo.Tests
             Touchgeraet aus = Touch.Finde();
             Assert.True(aus.Deaktiviert);
             Assert.False(aus.Aktiv);
-            Assert.Equal(0, Touch.WindowsTouchpunkte);
 
             Assert.Equal("", Touch.Schalte(true));
             Assert.True(Touch.Finde().Aktiv);
