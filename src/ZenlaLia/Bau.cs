@@ -47,7 +47,6 @@ namespace ZenlaLia
             var v = new Verweis();
             v.Font = Thema.Schriftart((float)grad);
             v.Text = text ?? "";
-            v.AccessibleName = v.Text;
             Rolle(v, rolle);
             return v;
         }
@@ -58,7 +57,8 @@ namespace ZenlaLia
         {
             var k = new Knopf();
             k.Text = text ?? "";
-            k.AccessibleName = k.Text;
+            k.Art = art;
+            k.Zeichen = zeichen == "ordner" ? "oeffnen" : zeichen;   // der Ordner ist das Piktogramm "oeffnen"
             k.Font = Thema.Schriftart(12.5f, art == "haupt");
             return k;
         }
@@ -68,9 +68,6 @@ namespace ZenlaLia
         {
             var f = new Textfeld();
             f.Font = Thema.Schriftart(12.5f);
-            f.BorderStyle = BorderStyle.FixedSingle;
-            f.BackColor = Thema.Feld;
-            f.ForeColor = Thema.Text;
             f.Multiline = mehrzeilig;
             if (mehrzeilig) f.ScrollBars = ScrollBars.Vertical;
             f.UseSystemPasswordChar = verdeckt;
