@@ -114,8 +114,7 @@ namespace ZenlaLia
                 Font vf = Thema.Schriftart(11f);
                 string v = "v" + version;
                 vb = Thema.Breite(v, vf) + Thema.S(8);
-                TextRenderer.DrawText(g, v, vf, new Rectangle(Width - vb - Thema.S(12), mitte, vb, zeile), Thema.Text3,
-                    TextFormatFlags.Right | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix);
+                Thema.Schreibe(g, v, vf, new Rectangle(Width - vb - Thema.S(12), mitte, vb, zeile), Thema.Text3, true);
             }
             Thema.Schreibe(g, untertitel, Thema.Schriftart(12f),
                 new Rectangle(links, mitte, Math.Max(1, Width - links - vb - Thema.S(12)), zeile), Thema.Text2);

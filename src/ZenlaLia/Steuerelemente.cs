@@ -172,7 +172,7 @@ namespace ZenlaLia
         }
     }
 
-    /// <summary>Ein Verweis: Text in der Akzentfarbe, unterstrichen unter der Maus.
+    /// <summary>Ein Verweis: Text in der Farbe seiner Rolle, unterstrichen unter der Maus.
     /// Klick, Eingabe oder Leertaste lösen Click aus.</summary>
     public class Verweis : Control
     {
@@ -210,7 +210,7 @@ namespace ZenlaLia
             using (var p = new SolidBrush(grund)) g.FillRectangle(p, ClientRectangle);
             string t = Text ?? "";
             int b = Math.Min(Width - Thema.S(4), Thema.Breite(t, Font));
-            Color c = Enabled ? Thema.Akzent : Sperre.Schrift(Thema.Akzent, grund);
+            Color c = Enabled ? ForeColor : Sperre.Schrift(ForeColor, grund);
             Thema.Schreibe(g, t, Font, new Rectangle(Thema.S(2), 0, Width - Thema.S(4), Height), c);
             if (ueber && Enabled)
             {
