@@ -1,0 +1,53 @@
+using System;
+using System.IO;
+using System.Reflection;
+using Xunit;
+
+namespace WinTorravo.Tests
+{
+    public class ProgrammTests
+    {
+        // Programm.Main, wie der Aufruf der Exe es erreicht
+        static int Main(params string[] args)
+        {
+            return (int)typeof(Programm).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)
+                .Invoke(null, new object[] { args });
+        }
+
+        [Fact]
+        public void UpdatePruefenLehntDasManifestMitGrundAb()
+        {
+            string datei = Path.GetTempFileName();
+            TextWriter vorher = Console.Out;
+            StringWriter aus = new StringWriter();
+            try
+            {
+                File.WriteAllText(datei, "{\"schema\":1,\"product\":\"Win-TorraVo\",\"channel\":\"stable\",\"version\":\"9.0.0.0\","
+                    + "\"published\":\"2026-01-01T00:00:00Z\",\"signature\":{\"alg\":\"RS256\",\"keyId\":\"fremd\",\"value\":\"AAAA\"}}");
+                Console.SetOut(aus);
+                Assert.Equal(4, Main("-update-pruefen", datei, "-ring", "5"));
+                File.Delete(datei);
+                Assert.Equal(5, Main("-update-pruefen", datei));
+            }
+            finally { Console.SetOut(vorher); File.Delete(datei); }
+            string[] zeilen = aus.ToString().Trim().Split('\n');
+            Assert.Equal("abgelehnt: Signaturschlüssel unbekannt: fremd", zeilen[0].Trim());
+            Assert.StartsWith("nicht lesbar: ", zeilen[1]);
+            Assert.Contains("Exitcode 5", File.ReadAllText(Protokoll.Pfad));
+        }
+
+        [Fact]
+        public void ErhoehtLehntUnbekanntesWortAbUndGrundErklaertEs()
+        {
+            // Über den erneuten Start der Exe, wie der Tray ohne Dienst
+            string grund;
+            int code = Erhoehung.Starte("-erhoeht formatieren", IntPtr.Zero, 60000, out grund);
+            Assert.Equal(Erhoehung.UNBEKANNT, code);
+            Assert.Equal("Fehlgeschlagen, Einzelheiten in " + Erhoehung.Protokollpfad, Erhoehung.Grund(code, "touch", grund));
+            Assert.Contains("Unbekannter Befehl: formatieren", File.ReadAllText(Erhoehung.Protokollpfad));
+            Assert.Equal(Erhoehung.ZEIT, Erhoehung.Starte("-erhoeht formatieren", IntPtr.Zero, 1, out grund));
+            Assert.Equal("Zeitüberschreitung", Erhoehung.Grund(Erhoehung.ZEIT, "intune", grund));
+            Assert.Equal("Abgebrochen", Erhoehung.Grund(Erhoehung.ABGEBROCHEN, "intune", "Der Vorgang wurde abgebrochen"));
+        }
+    }
+}
