@@ -13,7 +13,7 @@ namespace WinTorravo
     internal static class Erhoehung
     {
         // Ausgangscodes von -erhoeht
-        public const int OK = 0, FEHLER = 1, UNBEKANNT = 2, NEUSTART = 3, FEHLT = 4, VERWEIGERT = 5, GESPERRT = 6;
+        public const int OK = 0, FEHLER = 1, UNBEKANNT = 2, NEUSTART = 3, FEHLT = 4, VERWEIGERT = 5;
         // Codes von Starte, wenn der erhöhte Prozess nicht lief oder nicht zu Ende kam
         public const int NICHT_GESTARTET = -1, ABGEBROCHEN = -2, ZEIT = -3, WARTEN = -4;
 
@@ -60,7 +60,6 @@ namespace WinTorravo
                 case "Touch-Display nicht vorhanden":
                 case "Keine Intune-Registrierung gefunden": return FEHLT;
                 case "Zugriff verweigert (Administratorrechte nötig)": return VERWEIGERT;
-                case "nicht freigeschaltet": return GESPERRT;
                 default: return FEHLER;
             }
         }
@@ -74,7 +73,6 @@ namespace WinTorravo
                 case NEUSTART: return "Neustart nötig";
                 case FEHLT: return was == "intune" ? "Keine Intune-Registrierung gefunden" : "Touch-Display nicht vorhanden";
                 case VERWEIGERT: return "Zugriff verweigert (Administratorrechte nötig)";
-                case GESPERRT: return "nicht freigeschaltet";
                 case ABGEBROCHEN: return "Abgebrochen";
                 case ZEIT: return "Zeitüberschreitung";
                 case NICHT_GESTARTET:

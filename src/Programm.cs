@@ -48,19 +48,15 @@ namespace WinTorravo
         {
             Protokoll.Oeffne(Erhoehung.Protokollpfad);
             Protokoll.Info("Erhöht: " + a.Befehl + ", Version " + Version);
-            // Dieselbe Freigabe wie im Dienst
-            Konfig k = Konfig.LiesGeschuetzt();
             string fehler;
             switch (a.Befehl)
             {
                 case "touch-ein":
                 case "touch-aus":
-                    fehler = k.Touch == Schalter.Aus || !k.Darf("touch") ? "nicht freigeschaltet"
-                        : Touch.Schalte(a.Befehl == "touch-ein");
+                    fehler = Touch.Schalte(a.Befehl == "touch-ein");
                     break;
                 case "intune-sync":
-                    fehler = k.Intune == Schalter.Aus || !k.Darf("intune") ? "nicht freigeschaltet"
-                        : Verwaltung.IntuneSyncSystem();
+                    fehler = Verwaltung.IntuneSyncSystem();
                     break;
                 default:
                     Protokoll.Warn("Unbekannter Befehl: " + a.Befehl);

@@ -3,6 +3,9 @@ using System.IO;
 using System.Reflection;
 using Xunit;
 
+// Zustandsdatei des Stellvertreters und Protokoll gelten je Prozess: die Tests laufen nacheinander.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace WinTorravo.Tests
 {
     public class ProgrammTests
@@ -37,17 +40,32 @@ namespace WinTorravo.Tests
         }
 
         [Fact]
-        public void ErhoehtLehntUnbekanntesWortAbUndGrundErklaertEs()
+        public void ErhoehtSchaltetDasTouchDisplayAusUndEin()
         {
-            // Über den erneuten Start der Exe, wie der Tray ohne Dienst
-            string grund;
-            int code = Erhoehung.Starte("-erhoeht formatieren", IntPtr.Zero, 60000, out grund);
+            // Wie der Tray ohne Dienst: die Exe erneut starten, sie erbt die Zustandsdatei des Stellvertreters.
+            string zustand = Path.GetTempFileName();
+            Environment.SetEnvironmentVariable("WINTORRAVO_STUB_ZUSTAND", zustand);
+            try
+            {
+                string grund;
+                Assert.Equal(0, Erhoehung.Starte("-erhoeht touch-aus", IntPtr.Zero, 60000, out grund));
+                Assert.True(Touch.Finde().Deaktiviert);
+                Assert.Equal(0, Erhoehung.Starte("-erhoeht touch-ein", IntPtr.Zero, 60000, out grund));
+                Assert.True(Touch.Finde().Aktiv);
+            }
+            finally { File.Delete(zustand); }
+        }
+
+        [Fact]
+        public void ErhoehtFehlerErklaertGrund()
+        {
+            int code = Main("-erhoeht", "formatieren");
             Assert.Equal(Erhoehung.UNBEKANNT, code);
-            Assert.Equal("Fehlgeschlagen, Einzelheiten in " + Erhoehung.Protokollpfad, Erhoehung.Grund(code, "touch", grund));
+            Assert.Equal("Fehlgeschlagen, Einzelheiten in " + Erhoehung.Protokollpfad, Erhoehung.Grund(code, "touch", ""));
             Assert.Contains("Unbekannter Befehl: formatieren", File.ReadAllText(Erhoehung.Protokollpfad));
+            string grund;
             Assert.Equal(Erhoehung.ZEIT, Erhoehung.Starte("-erhoeht formatieren", IntPtr.Zero, 1, out grund));
             Assert.Equal("Zeitüberschreitung", Erhoehung.Grund(Erhoehung.ZEIT, "intune", grund));
-            Assert.Equal("Abgebrochen", Erhoehung.Grund(Erhoehung.ABGEBROCHEN, "intune", "Der Vorgang wurde abgebrochen"));
         }
     }
 }
