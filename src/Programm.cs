@@ -83,7 +83,7 @@ namespace WinTorravo
             {
                 int ring = a.Ring > 0 ? a.Ring : Manifest.Ring();
                 Manifest m;
-                string e = Aktualisierung.Entscheide(text, a.Zuletzt, ring, out m, out fehler);
+                string e = Aktualisierung.Entscheide(text, a.Zuletzt > DateTime.MinValue ? a.Zuletzt : Aktualisierung.Zuletzt(), ring, out m, out fehler);
                 if (m == null) { antwort = "abgelehnt: " + fehler; code = 4; }
                 else
                 {

@@ -401,7 +401,7 @@ namespace WinTorravo
         }
 
         // Die Veröffentlichungszeit des zuletzt installierten Manifests, sonst DateTime.MinValue.
-        static DateTime Zuletzt()
+        internal static DateTime Zuletzt()
         {
             DateTime z;
             try
