@@ -72,19 +72,15 @@ namespace WinTorravo
         {
             Protokoll.Oeffne(Erhoehung.Protokollpfad);
             Protokoll.Info("Erhöht: " + a.Befehl + ", Version " + Version);
-            // Dieselbe Freigabe wie im Dienst
-            Konfig k = Konfig.LiesGeschuetzt();
             string fehler;
             switch (a.Befehl)
             {
                 case "touch-ein":
                 case "touch-aus":
-                    fehler = k.Touch == Schalter.Aus || !k.Darf("touch") ? "nicht freigeschaltet"
-                        : Touch.Schalte(a.Befehl == "touch-ein");
+                    fehler = Touch.Schalte(a.Befehl == "touch-ein");
                     break;
                 case "intune-sync":
-                    fehler = k.Intune == Schalter.Aus || !k.Darf("intune") ? "nicht freigeschaltet"
-                        : Verwaltung.IntuneSyncSystem();
+                    fehler = Verwaltung.IntuneSyncSystem();
                     break;
                 default:
                     Protokoll.Warn("Unbekannter Befehl: " + a.Befehl);
@@ -111,7 +107,7 @@ namespace WinTorravo
             {
                 int ring = a.Ring > 0 ? a.Ring : Manifest.Ring();
                 Manifest m;
-                string e = Aktualisierung.Entscheide(text, a.Zuletzt, ring, out m, out fehler);
+                string e = Aktualisierung.Entscheide(text, a.Zuletzt > DateTime.MinValue ? a.Zuletzt : Aktualisierung.Zuletzt(), ring, out m, out fehler);
                 if (m == null) { antwort = "abgelehnt: " + fehler; code = 4; }
                 else
                 {
