@@ -122,7 +122,7 @@ namespace WinTorravo.Tests
             Assert.Equal("https://t.test/neu?h=PC%207&s=S%2F1&x={nix}",
                 Aktionen.Fuelle("https://t.test/neu?h={hostname}&s={serial}&x={nix}", s));
 
-            Tray t = Starte("\"support\": { \"ticketUrl\": \"file:///tmp/{hostname}.sh\" }, " + OHNE_TELEFON, "-reiter", "1");
+            Tray t = Starte("\"license\": { \"edition\": \"registered\" }, \"support\": { \"ticketUrl\": \"file:///tmp/{hostname}.sh\" }, " + OHNE_TELEFON, "-reiter", "1");
             try
             {
                 Flyout f = Offen();
@@ -151,10 +151,11 @@ namespace WinTorravo.Tests
             k.TelefonDatei = false;
             Supportdaten d = new Supportdaten { Rechner = "PC7", Serie = "AB", Modell = "Testgerät", Zeit = DateTime.Now };
             List<Telefonzeile> mit = Telefon.Zeilen(d, k, true), ohne = Telefon.Zeilen(d, k, false);
-            Assert.StartsWith("PC7 (Papa Charlie 7)", mit[0].Wert);
-            Assert.StartsWith("PC7", ohne[0].Wert);
-            Assert.DoesNotContain("Papa", ohne[0].Wert);
-            Assert.Contains("SN AB (Alfa Bravo)", mit[1].Wert);
+            Func<List<Telefonzeile>, int, string> nr = (l, n) => l.First(z => z.Nr == n).Wert;
+            Assert.StartsWith("PC7 (Papa Charlie 7)", nr(mit, 1));
+            Assert.Contains("SN AB (Alfa Bravo)", nr(mit, 2));
+            Assert.StartsWith("PC7", nr(ohne, 1));
+            Assert.DoesNotContain("Papa", nr(ohne, 1) + nr(ohne, 2));
             string datei = Telefon.Speichere(d, mit, k);
             try { Assert.Contains("PC7 (Papa Charlie 7)", File.ReadAllText(datei)); }
             finally { File.Delete(datei); }
