@@ -9,11 +9,11 @@ using System.Windows.Forms;
 using Xunit;
 using ZenlaLia;
 
+
 namespace WinTorravo.Tests
 {
     // Tray und Flyout, wie Main sie zusammensetzt, mit config.json an ihrem Ort (Konfig.Pfad).
     // Die Support-Info-Ansicht bleibt aus, sie prüft Gateway und Internet; alles nur über Loopback.
-    [Collection("Konfig")]
     public class TrayTests : IDisposable
     {
         const string OHNE_TELEFON = "\"phoneView\": { \"enabled\": false }";
@@ -63,13 +63,23 @@ namespace WinTorravo.Tests
         static Flyout Offen()
         {
             Assert.True(Warte(() => Application.OpenForms.OfType<Flyout>().Any(f => f.Visible)));
-            return Application.OpenForms.OfType<Flyout>().First();
+            return Application.OpenForms.OfType<Flyout>().First(f => f.Visible);
         }
 
         static void Klick(Control c)
         {
             typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)
                 .Invoke(c, new object[] { EventArgs.Empty });
+        }
+
+        // beenden, wenn das Flyout nicht mehr sammelt (der Sammler fragt die Pipe des Dienstes)
+        static void Ende(Tray t)
+        {
+            const BindingFlags FELD = BindingFlags.NonPublic | BindingFlags.Instance;
+            object f = typeof(Tray).GetField("flyout", FELD).GetValue(t);
+            Sammler s = (Sammler)typeof(Flyout).GetField("sammler", FELD).GetValue(f);
+            Warte(() => !s.Laeuft, 10000);
+            t.ExitThread();
         }
 
         static bool Gemeldet(Flyout f, string teil)
@@ -92,7 +102,7 @@ namespace WinTorravo.Tests
                 Assert.True(Warte(() => zeile("Seriennummer") == null));
                 Assert.NotNull(zeile("Gerätename"));
             }
-            finally { t.ExitThread(); }
+            finally { Ende(t); }
         }
 
         [Fact]
@@ -112,7 +122,7 @@ namespace WinTorravo.Tests
                 k.Schalter.Umschalten();
                 Assert.True(Warte(() => Touch.Finde().Aktiv == vorher, 60000));
             }
-            finally { t.ExitThread(); }
+            finally { Ende(t); }
         }
 
         [Fact]
@@ -131,7 +141,7 @@ namespace WinTorravo.Tests
                 Klick(ticket);
                 Assert.True(Warte(() => Gemeldet(f, "Adresse nicht erlaubt: file")));
             }
-            finally { t.ExitThread(); }
+            finally { Ende(t); }
         }
 
         [Fact]
@@ -145,7 +155,7 @@ namespace WinTorravo.Tests
                 Assert.True(Warte(() => Clipboard.ContainsText()));
                 Assert.Contains(Environment.MachineName, Clipboard.GetText());
             }
-            finally { t.ExitThread(); }
+            finally { Ende(t); }
 
             Konfig k = Konfig.Lies();
             k.TelefonDatei = false;
@@ -183,7 +193,7 @@ namespace WinTorravo.Tests
                 wache.Stop();
                 Assert.Equal(new[] { typeof(Diagnosefenster), typeof(Infofenster) }, gesehen);
             }
-            finally { t.ExitThread(); }
+            finally { Ende(t); }
         }
 
         [Fact]
@@ -215,7 +225,7 @@ namespace WinTorravo.Tests
                     Assert.Equal(erlaubt == "all", texte.Contains("Beenden"));
                     t.Menue.Close();
                 }
-                finally { t.ExitThread(); }
+                finally { Ende(t); }
             }
         }
     }
