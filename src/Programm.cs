@@ -49,14 +49,16 @@ namespace WinTorravo
             Protokoll.Oeffne(Erhoehung.Protokollpfad);
             Protokoll.Info("Erhöht: " + a.Befehl + ", Version " + Version);
             string fehler;
+            // wie im Dienst: nur, was Konfiguration und Lizenzstufe freigeben
+            Konfig k = Konfig.Lies();
             switch (a.Befehl)
             {
                 case "touch-ein":
                 case "touch-aus":
-                    fehler = Touch.Schalte(a.Befehl == "touch-ein");
+                    fehler = k.Touch == Schalter.Aus || !k.Darf("touch") ? "nicht freigeschaltet" : Touch.Schalte(a.Befehl == "touch-ein");
                     break;
                 case "intune-sync":
-                    fehler = Verwaltung.IntuneSyncSystem();
+                    fehler = k.Intune == Schalter.Aus || !k.Darf("intune") ? "nicht freigeschaltet" : Verwaltung.IntuneSyncSystem();
                     break;
                 default:
                     Protokoll.Warn("Unbekannter Befehl: " + a.Befehl);

@@ -3,9 +3,6 @@ using System.IO;
 using System.Reflection;
 using Xunit;
 
-// Zustandsdatei des Stellvertreters und Protokoll gelten je Prozess: die Tests laufen nacheinander.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace WinTorravo.Tests
 {
     public class ProgrammTests
@@ -45,15 +42,26 @@ namespace WinTorravo.Tests
             // Wie der Tray ohne Dienst: die Exe erneut starten, sie erbt die Zustandsdatei des Stellvertreters.
             string zustand = Path.GetTempFileName();
             Environment.SetEnvironmentVariable("WINTORRAVO_STUB_ZUSTAND", zustand);
+            Directory.CreateDirectory(Konfig.Ordner);
+            string alt = File.Exists(Konfig.Pfad) ? File.ReadAllText(Konfig.Pfad) : null;
             try
             {
                 string grund;
+                // die freie Stufe schaltet nicht
+                File.WriteAllText(Konfig.Pfad, "{\"license\":{\"edition\":\"free\"}}");
+                Assert.Equal(Erhoehung.FEHLER, Erhoehung.Starte("-erhoeht touch-aus", IntPtr.Zero, 60000, out grund));
+                Assert.True(Touch.Finde().Aktiv);
+                File.WriteAllText(Konfig.Pfad, "{\"license\":{\"edition\":\"registered\"}}");
                 Assert.Equal(0, Erhoehung.Starte("-erhoeht touch-aus", IntPtr.Zero, 60000, out grund));
                 Assert.True(Touch.Finde().Deaktiviert);
                 Assert.Equal(0, Erhoehung.Starte("-erhoeht touch-ein", IntPtr.Zero, 60000, out grund));
                 Assert.True(Touch.Finde().Aktiv);
             }
-            finally { File.Delete(zustand); }
+            finally
+            {
+                File.Delete(zustand);
+                if (alt != null) File.WriteAllText(Konfig.Pfad, alt); else File.Delete(Konfig.Pfad);
+            }
         }
 
         [Fact]
