@@ -31,9 +31,6 @@ namespace ZenlaLia
                                       bool ziffern = false, bool rechts = false)
         {
             var z = new Zeile();
-            z.AutoSize = false;
-            z.AutoEllipsis = true;
-            z.UseMnemonic = false;
             z.TextAlign = rechts ? ContentAlignment.MiddleRight : ContentAlignment.MiddleLeft;
             z.Font = Thema.Schriftart((float)grad, fett, ziffern);
             z.Text = text ?? "";
