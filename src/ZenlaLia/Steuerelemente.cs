@@ -301,14 +301,14 @@ namespace ZenlaLia
             // Zeichen und Text zusammen mittig
             string t = Text ?? "";
             int tb = Thema.Breite(t, Font), z = zeichen.Length > 0 ? Thema.S(24) : 0;
-            int x = Math.Max(Thema.S(8), (Width - tb - z) / 2);
+            int x = Math.Max(Thema.S(4), (Width - tb - z) / 2);
             if (z > 0)
             {
                 float s = Thema.F(16);
                 Piktogramm.Male(g, zeichen, new RectangleF(x, (Height - s) / 2f, s, s), schrift, Math.Max(1.2f, Thema.F(1.4f)));
             }
             g.SmoothingMode = SmoothingMode.None;
-            Thema.Schreibe(g, t, Font, new Rectangle(x + z, 0, Math.Max(1, Width - x - z - Thema.S(4)), Height), schrift);
+            Thema.Schreibe(g, t, Font, new Rectangle(x + z, 0, Math.Max(1, Width - x - z), Height), schrift);
         }
     }
 
