@@ -18,9 +18,6 @@ namespace ZenlaLia
         public Zeile()
         {
             SetStyle(ControlStyles.OptimizedDoubleBuffer | ControlStyles.ResizeRedraw, true);
-            UseMnemonic = false;
-            AutoEllipsis = true;
-            TextAlign = ContentAlignment.MiddleLeft;
         }
 
         protected override void OnPaintBackground(PaintEventArgs e)
@@ -62,7 +59,6 @@ namespace ZenlaLia
         {
             this.art = art;
             Text = text;
-            Visible = true;
             Invalidate();
             if (Ansagen && IsHandleCreated) AccessibilityNotifyClients(AccessibleEvents.NameChange, -1);
         }
