@@ -43,7 +43,7 @@ namespace WinTorravo
                     if (zeile == null && DateTime.UtcNow >= ende)
                         return Antwort(false, "Zeitüberschreitung");
                     Dictionary<string, object> antwort = Dekodiere(zeile);
-                    if (antwort == null || !(antwort.ContainsKey("ok")))
+                    if (antwort == null || !antwort.ContainsKey("ok"))
                         return Antwort(false, "Dienst antwortet nicht");
                     return antwort;
                 }
