@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using WinTorravo;
 using Xunit;
 
@@ -95,6 +96,38 @@ namespace WinTorravo.Tests
             Assert.False(w.CountdownLaeuft);
             Assert.Equal(0, w.Pruefe(Akku(1), EINER, DateTime.Now.AddDays(1)));
             Assert.Equal(1, w.DeckelZu);
+        }
+
+        [Fact]
+        public void EnergieLiestUndStelltDieDeckelaktionZurueck()
+        {
+            string zustand = Path.GetTempFileName();
+            Environment.SetEnvironmentVariable("WINTORRAVO_STUB_ZUSTAND", zustand);
+            try
+            {
+                Assert.Equal("Nichts unternehmen", Energie.Aktionstext(0));
+                Assert.Equal("Herunterfahren", Energie.Aktionstext(3));
+                Assert.Equal("Unbekannt", Energie.Aktionstext(7));
+                Energiestand e = Energie.Lies(0);
+                Assert.True(e.AkkuDa && e.Netzteil && e.DeckelDa && e.Ruhezustand);
+                Assert.Equal(80, e.AkkuProzent);
+                Assert.Equal(TimeSpan.Zero, e.Rest);
+                Assert.Equal(new[] { 1, 1, 30, 15 }, new[] { e.ZuklappenAC, e.ZuklappenDC, e.LeerlaufAC, e.LeerlaufDC });
+
+                Assert.Equal("", Energie.DeckelFreigeben());
+                Assert.Equal("", Energie.DeckelFreigeben());   // die erste Erinnerung bleibt
+                e = Energie.Lies(-1);
+                Assert.Equal(0, e.ZuklappenAC + e.ZuklappenDC);
+                Assert.Equal("", Energie.DeckelZuruecksetzen());
+                e = Energie.Lies(-1);
+                Assert.Equal(new[] { 1, 1 }, new[] { e.ZuklappenAC, e.ZuklappenDC });
+                Assert.Equal("", Energie.DeckelZuruecksetzen());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("WINTORRAVO_STUB_ZUSTAND", null);
+                File.Delete(zustand);
+            }
         }
     }
 }
