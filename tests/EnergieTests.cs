@@ -110,14 +110,14 @@ namespace WinTorravo.Tests
                 Assert.Equal("Unbekannt", Energie.Aktionstext(7));
                 Energiestand e = Energie.Lies(0);
                 Assert.True(e.AkkuDa && e.Netzteil && e.DeckelDa && e.Ruhezustand);
-                Assert.Equal(80, e.AkkuProzent);
-                Assert.Equal(TimeSpan.Zero, e.Rest);
-                Assert.Equal(new[] { 1, 1, 30, 15 }, new[] { e.ZuklappenAC, e.ZuklappenDC, e.LeerlaufAC, e.LeerlaufDC });
+                Sprache.Setze("de", null);
+                Assert.Equal("80 % · Netzbetrieb", Aktionen.Akkutext(e));
+                Assert.Equal("Energie sparen", Aktionen.Zuklapptext(e));
+                Assert.Equal("Energiesparmodus: 30 Min. (Netz) · 15 Min. (Akku)", Aktionen.Schematext(e));
 
                 Assert.Equal("", Energie.DeckelFreigeben());
                 Assert.Equal("", Energie.DeckelFreigeben());   // die erste Erinnerung bleibt
-                e = Energie.Lies(-1);
-                Assert.Equal(0, e.ZuklappenAC + e.ZuklappenDC);
+                Assert.Equal("Nichts unternehmen", Aktionen.Zuklapptext(Energie.Lies(-1)));
                 Assert.Equal("", Energie.DeckelZuruecksetzen());
                 e = Energie.Lies(-1);
                 Assert.Equal(new[] { 1, 1 }, new[] { e.ZuklappenAC, e.ZuklappenDC });
