@@ -50,12 +50,16 @@ namespace WinTorravo
             takt.Interval = 1000;
             takt.Tick += delegate
             {
-                int was = Pruefe(Energie.Lies(DeckelZu),
-                                 Array.ConvertAll(Screen.AllScreens, b => b.DeviceName), DateTime.Now);
-                if (was == 0) return;
-                Protokoll.Info(was == 2 ? "Deckel zu, Akku bei der Schwelle: Ruhezustand" : "Deckel zu: Energie sparen");
-                string f = Schlafen(was == 2);
-                if (f.Length > 0) Protokoll.Warn("Schlafen: " + f);
+                try
+                {
+                    int was = Pruefe(Energie.Lies(DeckelZu),
+                                     Array.ConvertAll(Screen.AllScreens, b => b.DeviceName), DateTime.Now);
+                    if (was == 0) return;
+                    Protokoll.Info(was == 2 ? "Deckel zu, Akku bei der Schwelle: Ruhezustand" : "Deckel zu: Energie sparen");
+                    string f = Schlafen(was == 2);
+                    if (f.Length > 0) Protokoll.Warn("Schlafen: " + f);
+                }
+                catch (Exception e) { Protokoll.Fehler("Deckelwache", e); }
             };
         }
 
