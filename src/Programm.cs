@@ -25,6 +25,8 @@ namespace WinTorravo
             Protokoll.Ausfuehrlich = a.Ausfuehrlich;
             switch (a.Modus)
             {
+                case "einstellungen-erhoeht":
+                    return Einstellungen.Erhoeht();
                 default:
                     return 0;
             }
