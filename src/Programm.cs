@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Reflection;
+using System.Threading;
 using System.ServiceProcess;
 using System.Text;
 using System.Windows.Forms;
@@ -39,8 +40,31 @@ namespace WinTorravo
                 case "update-pruefen": return UpdatePruefen(a);
                 case "einstellungen-erhoeht": return Einstellungen.Erhoeht();
                 default:
-                    return 0;
+                    return TrayStarten(a);
             }
+        }
+
+        // Ein Tray je Sitzung; -bild und -bericht enden von selbst und dürfen daneben laufen.
+        static int TrayStarten(Aufruf a)
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            bool neu;
+            using (Mutex einer = new Mutex(true, @"Local\Win-TorraVo.Tray", out neu))
+            {
+                if (!neu && a.Bild.Length == 0 && a.Bericht.Length == 0) return 0;
+                try
+                {
+                    using (Tray t = new Tray(a)) Application.Run(t);
+                }
+                catch (Exception e)
+                {
+                    Protokoll.Fehler("Tray", e);
+                    if (!a.Still) MessageBox.Show(e.Message, "Win-TorraVo", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    return 1;
+                }
+            }
+            return 0;
         }
 
         // -erhoeht <befehl>: was der Tray ohne Dienst über die UAC-Abfrage ausführt.
