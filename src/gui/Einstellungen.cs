@@ -222,7 +222,7 @@ namespace WinTorravo
         /// wo eines da ist, und am Ende „Eigenes Symbol hinzufügen…".</summary>
         private void Symbolwahl()
         {
-            var werte = new List<object> { "info", "marke", "frage", "headset" };
+            var werte = new List<object> { "info", "ixretor", "frage", "headset" };
             var texte = new List<string> { Sprache.T("i im Kreis"), Sprache.T("IxreTor-Marke"),
                 Sprache.T("Fragezeichen im Kreis"), Sprache.T("Headset im Kreis") };
             if (konfig.TraySymbolDaten.Length > 0 || konfig.TraySymbolDatei.Length > 0 || konfig.TraySymbol == "eigen")
@@ -523,7 +523,8 @@ namespace WinTorravo
             new Thread(() =>
             {
                 string grund;
-                int code = Erhoehung.Starte("-einstellungen-erhoeht", IntPtr.Zero, 24 * 3600 * 1000, out grund);
+                int code = Erhoehung.Starte("-einstellungen-erhoeht -sprache " + Sprache.Code
+                    + " -farbschema " + (Thema.Dunkel ? "dark" : "light"), IntPtr.Zero, 24 * 3600 * 1000, out grund);
                 string was = Erhoehung.Grund(code, "einstellungen", grund);
                 Protokoll.Info("Einstellungen über UAC: Exitcode " + code + (was.Length > 0 ? " " + was : ""));
                 erhoehtLaeuft = false;
@@ -536,8 +537,10 @@ namespace WinTorravo
         {
             try
             {
+                Protokoll.Oeffne(Erhoehung.Protokollpfad);
                 Konfig k = Konfig.Lies();
                 Sprache.Setze(k.Sprache, Programm.Aufruf.Sprache);
+                Thema.Dunkel = Programm.Aufruf.Farbschema == "dark";
                 Application.EnableVisualStyles();
                 Application.Run(offen = new Einstellungen(true));
                 return 0;
