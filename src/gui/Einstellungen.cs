@@ -398,7 +398,8 @@ namespace WinTorravo
                 Json(b, json, "");
                 Schreibe(b.AppendLine().ToString());
                 Protokoll.Info("Einstellungen gespeichert" + (direkt ? " (erhöht)" : ""));
-                foreach (Feld f in felder) f.Geaendert = false;
+                // ein gesperrtes Feld bleibt geändert, bis es geschrieben ist
+                foreach (Feld f in felder) if (f.Element.Enabled) f.Geaendert = false;
                 symbolDaten = null;
                 geaendert = false;
                 meldung.Zeige(2, Sprache.T("Gespeichert"));
@@ -511,7 +512,7 @@ namespace WinTorravo
         /// erhöhte Prozess.</summary>
         public static void Zeige(Tray tray)
         {
-            if (offen != null) { offen.Activate(); return; }
+            if (offen != null && !offen.IsDisposed) { offen.Activate(); return; }
             if (!Tray.EinstellungenMitUac)
             {
                 offen = new Einstellungen(false);
