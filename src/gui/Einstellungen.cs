@@ -67,7 +67,7 @@ namespace WinTorravo
         private string symbolDaten;                 // ein neues eigenes Symbol, base64
         private bool geaendert;
         private Karte karte;
-        private double y, ky;
+        private double y = 12, ky;
 
         private Einstellungen(bool direkt)
             : base(Sprache.T("Einstellungen") + " – Win-TorraVo", 720)
