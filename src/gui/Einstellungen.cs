@@ -22,7 +22,7 @@ namespace WinTorravo
     internal class Einstellungen : Dialogfenster
     {
         private static Einstellungen offen;         // eins zur Zeit
-        private static bool erhoehtLaeuft;          // oder der erhöhte Prozess mit seinem
+        private static bool erhoehtLaeuft;          // oder der erhöhte Prozess, der es zeigt
 
         private const double LEISTE = 48, INHALT = 560, BES = 250, FELD = 300;
         private static readonly object[] SCHALTER = { "auto", true, false };
@@ -153,7 +153,7 @@ namespace WinTorravo
             Feld kopie = Zeigen("actions.copySupportInfo.enabled", "Support-Info kopieren", k.SupportInfo);
             kopie.Element.Width = Thema.S(150);
             var kuerzel = Bau.NeuText(Tastenkuerzel.Anzeige(k.Tastenkuerzel), "schwach", 12.5);
-            Bau.Platz(kuerzel, 16 + BES + 10 + 158, ky - 32 + 4, FELD - 158, 22);
+            Bau.Platz(kuerzel, 16 + BES + 10 + 158, ky - 30, FELD - 158, 22);
             karte.Controls.Add(kuerzel);
             Dreiwert("actions.intuneSync.enabled", "Intune-Sync", k.Intune, "Automatisch");
             Dreiwert("toggles.touch.enabled", "Touch-Display", k.Touch, "Automatisch");
