@@ -38,6 +38,7 @@ namespace WinTorravo
                 case "starten": return Einrichtung.Starten(a);
                 case "erhoeht": return Erhoeht(a);
                 case "update-pruefen": return UpdatePruefen(a);
+                case "einstellungen-erhoeht": return Einstellungen.Erhoeht();
                 default:
                     return TrayStarten(a);
             }
