@@ -228,5 +228,30 @@ namespace WinTorravo.Tests
                 finally { Ende(t); }
             }
         }
+
+        [Fact]
+        public void EigenesTraysymbolNurMitStufeUndBisEinMegabyte()
+        {
+            Func<Konfig, Color> mitte = k =>
+            {
+                using (Icon i = Traysymbol.Symbol(k, 16, false)) using (Bitmap b = i.ToBitmap()) return b.GetPixel(8, 8);
+            };
+            byte[] png;
+            using (Bitmap rot = new Bitmap(16, 16))
+            using (MemoryStream m = new MemoryStream())
+            {
+                using (Graphics g = Graphics.FromImage(rot)) g.Clear(Color.Red);
+                rot.Save(m, System.Drawing.Imaging.ImageFormat.Png);
+                png = m.ToArray();
+            }
+            Konfig pro = new Konfig { TraySymbol = "eigen", TraySymbolDaten = Convert.ToBase64String(png), Stufe = Lizenzstufe.PROFESSIONAL };
+            Assert.Equal(Color.Red.ToArgb(), mitte(pro).ToArgb());
+            Konfig frei = new Konfig { TraySymbol = "eigen", TraySymbolDaten = pro.TraySymbolDaten };
+            Color info = mitte(new Konfig());
+            Assert.Equal(info, mitte(frei));
+            Array.Resize(ref png, Traysymbol.HOECHSTENS + 1);
+            pro.TraySymbolDaten = Convert.ToBase64String(png);
+            Assert.Equal(info, mitte(pro));
+        }
     }
 }
