@@ -253,5 +253,21 @@ namespace WinTorravo.Tests
             pro.TraySymbolDaten = Convert.ToBase64String(png);
             Assert.Equal(info, mitte(pro));
         }
+
+        [Fact]
+        public void EndetMitDemBeendenEreignis()
+        {
+            Tray t = Starte(OHNE_TELEFON);
+            bool beendet = false;
+            t.ThreadExit += delegate { beendet = true; };
+            using (EventWaitHandle e = EventWaitHandle.OpenExisting(Einrichtung.EREIGNIS)) e.Set();
+            Assert.True(Warte(() => beendet));
+            // der nächste Tray setzt das Ereignis zurück und bleibt
+            t = Starte(OHNE_TELEFON);
+            t.ThreadExit += delegate { beendet = false; };
+            Warte(() => false, 600);
+            Assert.True(beendet);
+            Ende(t);
+        }
     }
 }
