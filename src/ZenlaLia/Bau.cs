@@ -41,7 +41,7 @@ namespace ZenlaLia
         /// <summary>Ein Verweis in der Farbe der Rolle, meist "akzent".</summary>
         public static Verweis NeuVerweis(string text, string rolle, double grad, bool rechts = false)
         {
-            var v = new Verweis();
+            var v = new Verweis { Rechts = rechts };
             v.Font = Thema.Schriftart((float)grad);
             v.Text = text ?? "";
             Rolle(v, rolle);

@@ -173,6 +173,7 @@ namespace ZenlaLia
     public class Verweis : Control
     {
         private bool ueber;
+        internal bool Rechts;                       // Text am rechten Rand
 
         public Verweis()
         {
@@ -207,16 +208,17 @@ namespace ZenlaLia
             string t = Text ?? "";
             int b = Math.Min(Width - Thema.S(4), Thema.Breite(t, Font));
             Color c = Enabled ? ForeColor : Sperre.Schrift(ForeColor, grund);
-            Thema.Schreibe(g, t, Font, new Rectangle(Thema.S(2), 0, Width - Thema.S(4), Height), c);
+            Thema.Schreibe(g, t, Font, new Rectangle(Thema.S(2), 0, Width - Thema.S(4), Height), c, Rechts);
+            int x = Rechts ? Width - Thema.S(2) - b : Thema.S(2);
             if (ueber && Enabled)
             {
                 int y = (Height + Font.Height) / 2;
-                using (var p = new Pen(c)) g.DrawLine(p, Thema.S(2), y, Thema.S(2) + b, y);
+                using (var p = new Pen(c)) g.DrawLine(p, x, y, x + b, y);
             }
             if (Focused && ShowFocusCues)
             {
                 g.SmoothingMode = SmoothingMode.AntiAlias;
-                Sperre.Fokus(g, new RectangleF(1f, 1f, Math.Min(Width - 2f, b + Thema.F(4) - 1f), Height - 2f), Thema.F(4));
+                Sperre.Fokus(g, new RectangleF(x - Thema.F(2) + 1f, 1f, Math.Min(Width - 2f, b + Thema.F(4) - 1f), Height - 2f), Thema.F(4));
             }
         }
     }
