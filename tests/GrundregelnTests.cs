@@ -47,6 +47,20 @@ namespace WinTorravo.Tests
         }
 
         [Fact]
+        public void ModellnamenAusDenEingebautenRegeln()
+        {
+            Modellnamen.Lade(null);
+            var lenovo = new Dictionary<string, string> { { "SystemManufacturer", "LENOVO" },
+                { "SystemProductName", "20XWCTO1WW" }, { "SystemVersion", "ThinkPad T14 Gen 2i" } };
+            Assert.Equal("Lenovo ThinkPad T14 Gen 2i", Modellnamen.Bilde(lenovo).Anzeige);
+            var hp = new Dictionary<string, string> { { "SystemManufacturer", "HP" }, { "SystemProductName", "HP EliteBook 840 G8 Notebook PC" } };
+            Assert.Equal("HP EliteBook 840 G8", Modellnamen.Bilde(hp).Anzeige);
+            var vm = new Dictionary<string, string> { { "SystemManufacturer", "VMware, Inc." }, { "SystemProductName", "VMware Virtual Platform" } };
+            Assert.Equal("VMware-VM", Modellnamen.Bilde(vm).Anzeige);
+            Assert.Equal("Beispiel", Modellnamen.OhneZusatz("Beispiel GmbH"));
+        }
+
+        [Fact]
         public void TastenkuerzelLiestUndZeigt()
         {
             uint mod, taste;
