@@ -248,7 +248,7 @@ namespace WinTorravo
                 try
                 {
                     byte[] daten = File.ReadAllBytes(d.FileName);
-                    if (daten.Length > 1024 * 1024) throw new InvalidDataException();
+                    if (daten.Length > Traysymbol.HOECHSTENS) throw new InvalidDataException();
                     using (var m = new MemoryStream(daten))
                     using (Image bild = d.FileName.EndsWith(".ico", StringComparison.OrdinalIgnoreCase)
                                         ? new Icon(m).ToBitmap() : Image.FromStream(m)) { }
