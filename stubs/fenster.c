@@ -136,7 +136,7 @@ EXPORT uint32_t Shell_NotifyIconGetRect(const void *kennung, RECT *r) { (void)ke
 EXPORT uint32_t SHQueryUserNotificationState(int *zustand)
 {
     if (!zustand) return E_INVALIDARG;
-    *zustand = 5;                                               /* QUNS_ACCEPTS_NOTIFICATIONS */
+    *zustand = zustand_lies("praesentation", 0) ? 4 : 5;        /* QUNS_PRESENTATION_MODE, sonst QUNS_ACCEPTS_NOTIFICATIONS */
     return S_OK;
 }
 

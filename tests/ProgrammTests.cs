@@ -65,6 +65,21 @@ namespace WinTorravo.Tests
         }
 
         [Fact]
+        public void EntfernenNimmtDenEingerichtetenDienstWeg()
+        {
+            // -einrichten legt den Dienst über sc.exe an und endet an der Aufgabenplanung, die Mono fehlt.
+            Stellvertreter.Programme();
+            Main("-einrichten", "-still");
+            long vorher = new FileInfo(Dienst.Protokollpfad).Length;
+            Assert.Equal(0, Main("-entfernen", "-still"));
+            using (FileStream s = File.OpenRead(Dienst.Protokollpfad))
+            {
+                s.Seek(vorher, SeekOrigin.Begin);
+                Assert.Contains("Dienst entfernt.", new StreamReader(s).ReadToEnd());
+            }
+        }
+
+        [Fact]
         public void ErhoehtFehlerErklaertGrund()
         {
             int code = Main("-erhoeht", "formatieren");

@@ -126,6 +126,28 @@ namespace WinTorravo.Tests
         }
 
         [Fact]
+        public void PraesentationskachelSchaltetDenModusEinUndAus()
+        {
+            Stellvertreter.Programme();
+            Assert.Equal("", Praesentation.Schalte(false));
+            Tray t = Starte("\"license\": { \"edition\": \"registered\" }, \"toggles\": { \"presentationMode\": { \"enabled\": true } }, "
+                + OHNE_TELEFON, "-reiter", "1");
+            try
+            {
+                Flyout f = Offen();
+                Kachel k = null;
+                Assert.True(Warte(() => (k = Alle(f).OfType<Kachel>().FirstOrDefault(x => x.Titel == "Präsentationsmodus" && x.Enabled)) != null));
+                k.Schalter.Umschalten();
+                Assert.True(Warte(() => Gemeldet(f, "Präsentationsmodus: Ein")));
+                Assert.True(Praesentation.An());
+                k.Schalter.Umschalten();
+                Assert.True(Warte(() => Gemeldet(f, "Präsentationsmodus: Aus")));
+                Assert.False(Praesentation.An());
+            }
+            finally { Ende(t); }
+        }
+
+        [Fact]
         public void VerweiskachelFuelltDieVorlageUndWeistFileAb()
         {
             Stand s = new Stand { Geraet = new Geraetedaten { Rechnername = "PC 7", Seriennummer = "S/1" } };
