@@ -417,7 +417,13 @@ namespace WinTorravo
         /// Token des Aufrufers prüft.</summary>
         private void Schreibe(string text)
         {
-            if (direkt || Einrichtung.Administrator()) { Konfig.Schreibe(text); return; }
+            if (direkt || Einrichtung.Administrator())
+            {
+                Konfig.Schreibe(text);
+                // der Dienst liest die Datei neu; antwortet keiner, wartet das Fenster nicht darauf
+                ThreadPool.QueueUserWorkItem(delegate { Rohr.FrageSicher("konfig.neu", null, 5000); });
+                return;
+            }
             var antwort = Rohr.FrageSicher("konfig.schreiben",
                 new Dictionary<string, object> { { "text", text } }, 10000);
             if (!Rohr.Ok(antwort)) throw new InvalidOperationException(Sprache.T(Rohr.Text(antwort, "text")));
