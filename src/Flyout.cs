@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -333,7 +334,7 @@ namespace WinTorravo
         void Aufbau()
         {
             SuspendLayout();
-            foreach (Control c in Controls) c.Dispose();
+            foreach (Control c in Controls.Cast<Control>().ToArray()) c.Dispose();
             Controls.Clear();
             zeilen.Clear();
             kacheln.Clear();
@@ -449,9 +450,9 @@ namespace WinTorravo
             rolltAktionen = verf > 0 && hoeheAktionen > verf;
             if (rolltGeraet || rolltAktionen)
             {
-                foreach (Control c in seiteGeraet.Controls) c.Dispose();
+                foreach (Control c in seiteGeraet.Controls.Cast<Control>().ToArray()) c.Dispose();
                 seiteGeraet.Controls.Clear();
-                foreach (Control c in seiteAktionen.Controls) c.Dispose();
+                foreach (Control c in seiteAktionen.Controls.Cast<Control>().ToArray()) c.Dispose();
                 seiteAktionen.Controls.Clear();
                 zeilen.Clear(); kacheln.Clear(); knoepfe.Clear();
                 deckelWahl = null; minutenFeld = null; deckelHinweis = null;

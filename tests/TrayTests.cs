@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
+using Microsoft.Win32;
 using Xunit;
 using ZenlaLia;
 
@@ -90,19 +91,42 @@ namespace WinTorravo.Tests
         [Fact]
         public void GeraetereiterFolgtDerKonfigurationUndIhrerAenderung()
         {
+            // Intune hält seine Zeiten in UTC (…Z), die Zeile zeigt sie in Ortszeit
+            string tz = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Europe/Berlin");
+            TimeZoneInfo.ClearCachedData();
+            const string REG = "{0a1b2c3d-0000-4000-8000-000000000016}";
+            DateTime erfolg = new DateTime(2026, 12, 1, 21, 5, 0, DateTimeKind.Utc);
+            using (RegistryKey e = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Enrollments\" + REG))
+            {
+                e.SetValue("ProviderID", "MS DM Server");
+                e.SetValue("EnrollmentState", 1, RegistryValueKind.DWord);
+            }
+            using (RegistryKey c = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Provisioning\OMADM\Accounts\" + REG + @"\Protected\ConnInfo"))
+                c.SetValue("ServerLastSuccessTime", erfolg.ToString("yyyyMMdd'T'HHmmss'Z'"));
             Tray t = Starte(OHNE_TELEFON, "-reiter", "0");
             try
             {
                 Flyout f = Offen();
                 Func<string, Infozeile> zeile = text => Alle(f).OfType<Infozeile>().FirstOrDefault(z => z.Text == text);
-                Assert.True(Warte(() => zeile("Seriennummer") != null));
+                Assert.True(Warte(() => zeile("Seriennummer") != null && zeile("Intune") != null));
                 Assert.Equal(Environment.MachineName, zeile("Gerätename").Wert);
-                // Konfigwache: die geänderte Datei blendet die Zeile aus
+                Assert.Equal("Zuletzt erfolgreich " + Aktionen.Zeitkurz(erfolg.ToLocalTime()), zeile("Intune").Wert);
+                // Konfigwache: die geänderte Datei blendet die Zeile aus; der Neuaufbau gibt alle alten Elemente frei
+                Control[] vorher = f.Controls.Cast<Control>().ToArray();
                 Schreibe("\"info\": { \"serial\": false }, " + OHNE_TELEFON);
                 Assert.True(Warte(() => zeile("Seriennummer") == null));
                 Assert.NotNull(zeile("Gerätename"));
+                Assert.All(vorher, c => Assert.True(c.IsDisposed));
             }
-            finally { Ende(t); }
+            finally
+            {
+                Ende(t);
+                Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Microsoft\Enrollments\" + REG, false);
+                Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Microsoft\Provisioning\OMADM\Accounts\" + REG, false);
+                Environment.SetEnvironmentVariable("TZ", tz);
+                TimeZoneInfo.ClearCachedData();
+            }
         }
 
         [Fact]

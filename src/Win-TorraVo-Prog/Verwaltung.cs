@@ -217,7 +217,7 @@ namespace WinTorravo
             string s = Convert.ToString(wert ?? "");
             DateTime d;
             if (DateTime.TryParseExact(s, "yyyyMMdd'T'HHmmss'Z'",
-                    CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out d))
+                    CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out d))
                 return d;
             return DateTime.MinValue;
         }

@@ -177,6 +177,8 @@ namespace WinTorravo
             {
                 try
                 {
+                    // Vertreten lässt sich der Client erst, wenn von ihm gelesen wurde.
+                    string zeile = Rohr.LiesZeile(s, 5000);
                     uint pid = 0, sitzung = 0;
                     try
                     {
@@ -208,7 +210,6 @@ namespace WinTorravo
                     }
                     catch { }
 
-                    string zeile = Rohr.LiesZeile(s, 5000);
                     var auftrag = Rohr.Dekodiere(zeile);
                     Dictionary<string, object> antwort;
                     if (auftrag == null)
