@@ -142,7 +142,7 @@ namespace ZenlaLia
         public Color Grund { get { return grund; } set { grund = value; Invalidate(); } }
         public Color Schrift { get { return schrift; } set { schrift = value; Invalidate(); } }
         /// <summary>Das Logo; es gehört danach dem Banner.</summary>
-        public Image Logo { get { return logo; } set { logo = value; Invalidate(); } }
+        public Image Logo { get { return logo; } set { if (logo != null && logo != value) logo.Dispose(); logo = value; Invalidate(); } }
 
         protected override void OnTextChanged(EventArgs e) { base.OnTextChanged(e); AccessibleName = Text; Invalidate(); }
 

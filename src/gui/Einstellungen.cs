@@ -250,8 +250,8 @@ namespace WinTorravo
                     byte[] daten = File.ReadAllBytes(d.FileName);
                     if (daten.Length > Traysymbol.HOECHSTENS) throw new InvalidDataException();
                     using (var m = new MemoryStream(daten))
-                    using (Image bild = d.FileName.EndsWith(".ico", StringComparison.OrdinalIgnoreCase)
-                                        ? new Icon(m).ToBitmap() : Image.FromStream(m)) { }
+                    using (Icon symbol = d.FileName.EndsWith(".ico", StringComparison.OrdinalIgnoreCase) ? new Icon(m) : null)
+                    using (Image bild = symbol != null ? symbol.ToBitmap() : Image.FromStream(m)) { }
                     symbolDaten = Convert.ToBase64String(daten);
                 }
                 catch (Exception e)

@@ -559,7 +559,7 @@ namespace WinTorravo
                     int n = s.Read(b, 0, b.Length);
                     string inhalt = new string(b, 0, Math.Max(0, n));
                     if (r.StatusCode != HttpStatusCode.OK)
-                    { p.Ergebnis = 0; p.Grund = "HTTP " + (int)r.StatusCode; return; }
+                    { int c = (int)r.StatusCode; p.Ergebnis = 0; p.Grund = c >= 300 && c < 400 ? "Umleitung (Anmeldeseite?)" : "HTTP " + c; return; }
                     if (p.Ziel.IndexOf("msftconnecttest", StringComparison.OrdinalIgnoreCase) >= 0
                         && inhalt.Trim() != "Microsoft Connect Test")
                     { p.Ergebnis = 0; p.Grund = "Anmeldeseite?"; return; }
@@ -1605,7 +1605,7 @@ namespace WinTorravo
             {
                 Abschnitt(s, T("Hinweise zur Erhebung"));
                 foreach (string z in d.Offen) s.AppendLine("  " + T("nicht rechtzeitig gelesen") + ": " + z);
-                foreach (string z in d.Hinweise) s.AppendLine("  " + z);
+                lock (d.Hinweise) foreach (string z in d.Hinweise) s.AppendLine("  " + z);
             }
             return s.ToString();
         }

@@ -59,7 +59,7 @@ namespace WinTorravo
             }
         }
 
-        private static void Sicher() { if (geraete == null) Lade(Path.Combine(Konfig.Ordner, DATEI)); }
+        private static void Sicher() { lock (sperre) if (geraete == null) Lade(Path.Combine(Konfig.Ordner, DATEI)); }
 
         private static string Eingebaut()
         {
