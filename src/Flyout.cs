@@ -94,7 +94,7 @@ namespace WinTorravo
             DoubleBuffered = true;
             Font = Thema.Schriftart(12.5f);
             Text = "Win-TorraVo";
-            Width = (int)Thema.S((float)B);
+            Width = Thema.S((float)B);
             buchstabieren = tray.Konfig.Buchstabieren;
             aktiverReiter = GemerkterReiter();
             takt.Interval = 150;
@@ -247,7 +247,7 @@ namespace WinTorravo
             Screen bildschirm = Screen.FromPoint(new Point(a.X, a.Y));
             Rectangle f = bildschirm.WorkingArea;
             Rectangle g = bildschirm.Bounds;
-            int e = (int)Thema.S((float)P);
+            int e = Thema.S((float)P);
             int x, y;
             if (f.Bottom < g.Bottom) { y = f.Bottom - e - Height; x = a.X + a.Width / 2 - Width / 2; }
             else if (f.Top > g.Top) { y = f.Top + e; x = a.X + a.Width / 2 - Width / 2; }
@@ -434,8 +434,7 @@ namespace WinTorravo
             diagnose = Bau.NeuVerweis(T("Diagnose"), "akzent", P, true);
             diagnose.Click += delegate { Diagnose(); };
             Controls.Add(diagnose);
-            bool zeigeSchild = Tray.EinstellungenMitUac;
-            zahnrad = new ZenlaLia.Zeichenknopf { Bild = "konfig", Glyphe = '\uE713', Schild = zeigeSchild };
+            zahnrad = new ZenlaLia.Zeichenknopf { Bild = "konfig", Glyphe = '\uE713', Schild = Tray.EinstellungenMitUac };
             zahnrad.Click += delegate { tray.EinstellungenZeigen(); };
             Controls.Add(zahnrad);
 
@@ -1551,7 +1550,7 @@ namespace WinTorravo
             Bau.Platz(diagnose, B - 125, y + 2, 80, FUSS - 2);
             Bau.Platz(zahnrad, B - 35, y + 2, 28, FUSS - 2);
             y += FUSS + 4;
-            int hoehe = (int)Thema.S((float)y);
+            int hoehe = Thema.S((float)y);
 
             ResumeLayout();
             if (Height != hoehe)
@@ -1575,9 +1574,9 @@ namespace WinTorravo
                 dienstLeuchte.BringToFront();
                 Bau.Platz(dienstStand, B - P - b + 23, y + 11.5, b - 23, 18);
                 dienstStand.BringToFront();
-                kopf.Rechts = (int)Thema.S((float)(b + 10));
+                kopf.Rechts = Thema.S((float)(b + 10));
             }
-            else { Bau.Platz(dienstStand, B - P - b, y + 11.5, b, 18); dienstStand.BringToFront(); kopf.Rechts = (int)Thema.S((float)(b + 8)); }
+            else { Bau.Platz(dienstStand, B - P - b, y + 11.5, b, 18); dienstStand.BringToFront(); kopf.Rechts = Thema.S((float)(b + 8)); }
         }
 
         // --------------------------------------------------------------- Telefon --
