@@ -626,7 +626,7 @@ namespace WinTorravo
             Geraetedaten g = tray.Geraet;
             Stand s = stand;
             string wird = T("Wird gelesen…");
-            string vorHanden = T(g.Vollstaendig ? "Nicht verfügbar" : "Wird gelesen…");
+            string fehlt = T(g.Vollstaendig ? "Nicht verfügbar" : "Wird gelesen…");
 
             if (k.InfoHostname) r.Add(new Reihe("name", T("Gerätename"), g.Rechnername));
             if (k.InfoBenutzer) r.Add(new Reihe("benutzer", T("Benutzer"), g.Benutzer));
@@ -643,9 +643,9 @@ namespace WinTorravo
                     ? "\n" + Sprache.T("Zuletzt erfolgreich {0}", s.Intune.Erfolg.ToString("g", Sprache.Zahlen)) : ""),
                 Warn = !s.Intune.ZuletztErfolgreich && (s.Intune.Zugriff != DateTime.MinValue || s.Intune.Fehler != DateTime.MinValue) });
             if (k.InfoHerstellerModell) r.Add(new Reihe("modell", T("Modell"),
-                g.HerstellerModell.Length > 0 ? g.HerstellerModell : vorHanden) { Tipp = g.Rohtext });
+                g.HerstellerModell.Length > 0 ? g.HerstellerModell : fehlt) { Tipp = g.Rohtext });
             if (k.InfoSeriennummer) r.Add(new Reihe("serie", T("Seriennummer"),
-                g.Seriennummer.Length > 0 ? g.Seriennummer : vorHanden));
+                g.Seriennummer.Length > 0 ? g.Seriennummer : fehlt));
             if (k.InfoCpu) r.Add(new Reihe("cpu", T("Prozessor"),
                 g.Cpu + (g.Kerne > 0 ? " · " + T("{0} Kerne").Replace("{0}", g.Kerne.ToString(Sprache.Zahlen)) : "")));
             if (k.InfoRam) r.Add(new Reihe("ram", T("Arbeitsspeicher"),
@@ -702,8 +702,8 @@ namespace WinTorravo
                     {
                         Reihe zeile = new Reihe("v6:" + v.Name, "IPv6" + (anzeige.Count > 1 ? " " + n : ""),
                             Aktionen.Ipv6Text(v, sys6));
-                        string vorhanden = v.Ipv6.Count > 0 ? v.Ipv6[0] : v.Ipv6LinkLocal;
-                        zeile.Kopie = vorhanden; zeile.Kopierbar = vorhanden.Length > 0 && v.Ipv6An && !sys6;
+                        string adresse = v.Ipv6.Count > 0 ? v.Ipv6[0] : v.Ipv6LinkLocal;
+                        zeile.Kopie = adresse; zeile.Kopierbar = adresse.Length > 0 && v.Ipv6An && !sys6;
                         if (v.Ipv6.Count > 0 || v.Ipv6LinkLocal.Length > 0)
                             zeile.Tipp = string.Join(", ", v.Ipv6.ToArray()) + (v.Ipv6LinkLocal.Length > 0 ? (v.Ipv6.Count > 0 ? ", " : "") + v.Ipv6LinkLocal : "");
                         r.Add(zeile);
@@ -884,12 +884,12 @@ namespace WinTorravo
             Stand s = stand;
             Geraetedaten geraet = tray.Geraet;
             bool dienst = s != null && s.DienstDa;
-            bool lesen = s != null;
+            bool gelesen = s != null;
 
             if (c.Intune != Schalter.Aus)
             {
                 Knopfplan intune = Plan("intune", T("Intune-Sync"), "intune");
-                if (!lesen) intune.Grund = T("Wird gelesen…");
+                if (!gelesen) intune.Grund = T("Wird gelesen…");
                 else if (!s.IntuneDa && !s.ImeDa) intune.Grund = T("Nicht installiert");
                 else intune.Schild = !dienst && s.IntuneDa && !Verwaltung.MdmApiDa;
                 intune.Klick = delegate { aktionen.Intune(DienstDa, Melde); };
@@ -899,7 +899,7 @@ namespace WinTorravo
 
             if (c.Mecm != Schalter.Aus)
             {
-                if (lesen && s.MecmDa)
+                if (gelesen && s.MecmDa)
                 {
                     int n = 0;
                     foreach (string kurz in c.MecmZeitplaene)
@@ -920,7 +920,7 @@ namespace WinTorravo
                 else
                 {
                     Knopfplan p = Plan("mecm", "MECM", "mecm");
-                    p.Grund = T(lesen ? "Nicht installiert" : "Wird gelesen…");
+                    p.Grund = T(gelesen ? "Nicht installiert" : "Wird gelesen…");
                     Ausblenden(p, "mecm");
                     k.Add(p);
                 }
@@ -937,19 +937,19 @@ namespace WinTorravo
             }
 
             {
-                var behoerd = new List<Knopfplan>();
+                var meldewege = new List<Knopfplan>();
                 if (c.Ticket != Schalter.Aus)
-                    behoerd.Add(Verweisplan("ticket", T("Ticket erstellen"), "ticket", 4, c.TicketUrl));
+                    meldewege.Add(Verweisplan("ticket", T("Ticket erstellen"), "ticket", 4, c.TicketUrl));
                 if (c.Notfall != Schalter.Aus)
-                    behoerd.Add(Verweisplan("notfall", T("IT-Notfall melden"), "warnung", 3, c.NotfallUrl));
+                    meldewege.Add(Verweisplan("notfall", T("IT-Notfall melden"), "warnung", 3, c.NotfallUrl));
                 if (c.Datenschutz != Schalter.Aus)
-                    behoerd.Add(Verweisplan("datenschutz", T("Datenschutzvorfall melden"), "schloss", 3, c.DatenschutzUrl));
+                    meldewege.Add(Verweisplan("datenschutz", T("Datenschutzvorfall melden"), "schloss", 3, c.DatenschutzUrl));
                 // auch ohne Supportkarte, über die Supportnummer
                 if (c.Helpdesk != Schalter.Aus)
-                    behoerd.Add(Verweisplan("helpdesk", T("Helpdesk anrufen"), "telefon", 0,
+                    meldewege.Add(Verweisplan("helpdesk", T("Helpdesk anrufen"), "telefon", 0,
                         c.Supporttelefon.Length > 0 ? "tel:" + Telefonnummer(c.Supporttelefon) : ""));
 
-                foreach (Knopfplan x in behoerd)
+                foreach (Knopfplan x in meldewege)
                 {
                     Ausblenden(x, "meldewege");
                     k.Add(x);
@@ -1217,9 +1217,9 @@ namespace WinTorravo
             {
                 Energiestand en = stand.Energie;
                 Deckelwache dw = tray.Deckel;
-                bool u = Fertig("energie");
+                bool fertig = Fertig("energie");
                 Karte kk = NeuKarte(p, T("Energie"));
-                if (!u)
+                if (!fertig)
                 {
                     Control h = Bau.NeuText(T("In Arbeit"), "leise", 11.5, false, false, true);
                     Bau.Platz(h, w - EINZUG - 120, 11.5, 120, 20);
@@ -1275,7 +1275,7 @@ namespace WinTorravo
                             Melde(T("Beim Zuklappen") + ": " + Sprache.T("erlaubt {0} bis {1}", 1, 600) +
                                 " " + T("Min."), 3, true);
                     };
-                    minutenFeld.ReadOnly = !u; minutenFeld.TabStop = u;
+                    minutenFeld.ReadOnly = !fertig; minutenFeld.TabStop = fertig;
                     minutenFeld.AccessibleName = T("Beim Zuklappen") + " " + T("Nach") + " … " + T("Min.");
                     Bau.Platz(minutenFeld, rechts - minBreite - 8 - 44, ky - 2, 44, 28);
                     kk.Controls.Add(minutenFeld);
@@ -1291,7 +1291,7 @@ namespace WinTorravo
                     deckelWahl.Feldbreite = (int)((innen - LUECKE) / 3);
                     deckelWahl.SelectedIndex = (int)dw.Modus - 1;
                     deckelWahl.SelectedIndexChanged += delegate { if (!stumm && deckelWahl.SelectedIndex >= 0) ModusWechsel((Deckelmodus)(deckelWahl.SelectedIndex + 1)); };
-                    deckelWahl.Enabled = u; deckelWahl.AccessibleName = T("Beim Zuklappen");
+                    deckelWahl.Enabled = fertig; deckelWahl.AccessibleName = T("Beim Zuklappen");
                     Bau.Platz(deckelWahl, EINZUG, ky, innen, 28);
                     kk.Controls.Add(deckelWahl);
                     ky += KNOPF;
@@ -1309,14 +1309,14 @@ namespace WinTorravo
                 {
                     ky += P;
                     var schlafListe = new List<Aktionskachel>();
-                    var sAn = NeuAktion(T("Energie sparen"), "mond", 4, delegate { Schlafen(false); });
-                    sAn.Gesperrt = !u; sAn.Grund = u ? "" : T("In Arbeit");
-                    sAn.Abgewiesen += Abgewiesen; schlafListe.Add(sAn);
-                    var sAus = NeuAktion(T("Ruhezustand"), "ruhezustand", 0, delegate { Schlafen(true); });
-                    sAus.Gesperrt = !u || !en.Ruhezustand;
-                    sAus.Grund = !u ? T("In Arbeit") : !en.Ruhezustand
+                    var energieSparen = NeuAktion(T("Energie sparen"), "mond", 4, delegate { Schlafen(false); });
+                    energieSparen.Gesperrt = !fertig; energieSparen.Grund = fertig ? "" : T("In Arbeit");
+                    energieSparen.Abgewiesen += Abgewiesen; schlafListe.Add(energieSparen);
+                    var ruhezustand = NeuAktion(T("Ruhezustand"), "ruhezustand", 0, delegate { Schlafen(true); });
+                    ruhezustand.Gesperrt = !fertig || !en.Ruhezustand;
+                    ruhezustand.Grund = !fertig ? T("In Arbeit") : !en.Ruhezustand
                         ? T("Nicht verfügbar") : "";
-                    sAus.Abgewiesen += Abgewiesen; schlafListe.Add(sAus);
+                    ruhezustand.Abgewiesen += Abgewiesen; schlafListe.Add(ruhezustand);
                     ky += Raster(kk, schlafListe, ky, innen);
                 }
 
@@ -1732,9 +1732,9 @@ namespace WinTorravo
                     string f = Telefon.Speichere(tdaten, tzeilen, Konfig);
                     Protokoll.Info("Support-Info gespeichert: " + f);
                     // auf dem Desktop nur der Dateiname, sonst der ganze Pfad
-                    bool a2 = f.StartsWith(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),
+                    bool aufDesktop = f.StartsWith(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),
                         StringComparison.OrdinalIgnoreCase);
-                    Melde(a2 ? Sprache.T("Auf dem Desktop gespeichert: {0}", Path.GetFileName(f))
+                    Melde(aufDesktop ? Sprache.T("Auf dem Desktop gespeichert: {0}", Path.GetFileName(f))
                              : Sprache.T("Gespeichert: {0}", f),
                         2, true, 8000);
                 }
