@@ -434,7 +434,7 @@ namespace WinTorravo
             diagnose = Bau.NeuVerweis(T("Diagnose"), "akzent", P, true);
             diagnose.Click += delegate { Diagnose(); };
             Controls.Add(diagnose);
-            zahnrad = new ZenlaLia.Zeichenknopf { Bild = "konfig", Glyphe = '\uE713', Schild = Tray.EinstellungenMitUac };
+            zahnrad = new ZenlaLia.Zeichenknopf { Bild = "konfig", Glyphe = Systemzeichen.EINSTELLUNGEN, Schild = Tray.EinstellungenMitUac };
             zahnrad.Click += delegate { tray.EinstellungenZeigen(); };
             Controls.Add(zahnrad);
 
@@ -785,8 +785,8 @@ namespace WinTorravo
             {
                 Rectangle arbeit = Screen.FromPoint(letzterAnker.X == 0 && letzterAnker.Y == 0
                     ? System.Windows.Forms.Cursor.Position : new Point(letzterAnker.X, letzterAnker.Y)).WorkingArea;
-                double oben = (banner != null ? BANNER : 0) + KOPF + REITER + 8;
-                double unten = 8 + KNOPF + 8 + FUSS + 8;
+                double oben = (banner != null ? BANNER : 0) + KOPF + REITER + LUECKE;
+                double unten = LUECKE + KNOPF + LUECKE + FUSS + 8;
                 return arbeit.Height / Thema.Faktor - 2 * P - oben - unten;
             }
             catch { return 0; }
@@ -1190,7 +1190,7 @@ namespace WinTorravo
             {
                 Karte kk = NeuKarte(p, T("Schalter"));
                 // unter der Überschrift
-                double ky = 34;
+                double ky = TITEL;
                 int spalten = kList.Count >= 2 ? 2 : 1;
                 int n = 0;
                 double breite = (innen - (spalten - 1) * LUECKE) / spalten;
@@ -1333,7 +1333,7 @@ namespace WinTorravo
             if (verwaltung.Count > 0)
             {
                 Karte kk = NeuKarte(p, T("Verwaltung"));
-                double ky = 34 + Kachelraster(kk, verwaltung, 34, innen) + P - 8;
+                double ky = TITEL + Kachelraster(kk, verwaltung, TITEL, innen) + P - 8;
                 Bau.Platz(kk, 0, y, w, ky);
                 y += ky + 8;
             }
