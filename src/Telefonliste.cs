@@ -79,7 +79,7 @@ namespace WinTorravo
                         y += Thema.S(10f + 16f); // Platz für den Anlauf
                     }
                     Size s = g != null
-                        ? TextRenderer.MeasureText((IDeviceContext)g, zeilen[i].Wert.Length > 0 ? zeilen[i].Wert : " ",
+                        ? TextRenderer.MeasureText(g, zeilen[i].Wert.Length > 0 ? zeilen[i].Wert : " ",
                               wf, new Size(wb, int.MaxValue), UMBRUCH)
                         : TextRenderer.MeasureText(zeilen[i].Wert.Length > 0 ? zeilen[i].Wert : " ", wf,
                               new Size(wb, int.MaxValue), UMBRUCH);
@@ -116,7 +116,7 @@ namespace WinTorravo
                 int anw   = TextRenderer.MeasureText(an, anf).Width + Thema.S(12f);
                 Rectangle anr = new Rectangle(Nummernbreite - Thema.S(6f), trennerY + Thema.S(3f), anw, Thema.S(20f));
                 using (SolidBrush bg = new SolidBrush(grund)) g.FillRectangle(bg, anr);
-                TextRenderer.DrawText((IDeviceContext)g, an, anf, anr, Thema.Text3,
+                TextRenderer.DrawText(g, an, anf, anr, Thema.Text3,
                     TextFormatFlags.NoPrefix | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
             }
             for (int i = 0; i < zeilen.Count && i < lagen.Count; i++)
@@ -138,12 +138,12 @@ namespace WinTorravo
                 }
                 g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.None;
                 int ty = r.Y + Thema.S(3f); int th = Thema.S(18f);
-                TextRenderer.DrawText((IDeviceContext)g, z.Nr.ToString(CultureInfo.InvariantCulture),
+                TextRenderer.DrawText(g, z.Nr.ToString(CultureInfo.InvariantCulture),
                     Nummernschrift, new Rectangle(Thema.S(12f), ty, Nummernbreite - Thema.S(18f), th),
                     z.Nr == 0 && z.Stufe >= 3 ? Thema.Text : Thema.Text2, EINZEILIG | TextFormatFlags.Right);
-                TextRenderer.DrawText((IDeviceContext)g, z.Feld, Feldschrift,
+                TextRenderer.DrawText(g, z.Feld, Feldschrift,
                     new Rectangle(Nummernbreite, ty, Thema.S(Feldbreite) - Thema.S(6f), th), Thema.Text2, EINZEILIG);
-                TextRenderer.DrawText((IDeviceContext)g, z.Wert, Wertschrift,
+                TextRenderer.DrawText(g, z.Wert, Wertschrift,
                     new Rectangle(wl, ty, ww, r.Height - Thema.S(5f)), Thema.Text, UMBRUCH);
             }
         }
@@ -235,7 +235,7 @@ namespace WinTorravo
             public Eintrag(Telefonliste l, AccessibleObject eltern, int i) { this.l = l; this.eltern = eltern; this.i = i; }
             public override string Name
             {
-                get { Telefonzeile z = l.zeilen[i]; return z.Text; }
+                get { return l.zeilen[i].Text; }
                 set { }
             }
             public override string Description
