@@ -265,7 +265,7 @@ namespace WinTorravo
 
         private static void Sitzung(Supportdaten d, Konfig k)
         {
-            string raum = Environment.GetEnvironmentVariable("SESSIONNAME") ?? "";
+            string sitzungsname = Environment.GetEnvironmentVariable("SESSIONNAME") ?? "";
             int protokoll = WtsProtokoll();
             string horizon = Fluechtig("ViewClient_Machine_Name");
             if (horizon.Length > 0)
@@ -275,23 +275,23 @@ namespace WinTorravo
                 d.ClientIp = Fluechtig("ViewClient_IP_Address");
                 d.ClientProtokoll = Fluechtig("ViewClient_Protocol");
             }
-            else if (protokoll == 1 || raum.StartsWith("ICA", StringComparison.OrdinalIgnoreCase))
+            else if (protokoll == 1 || sitzungsname.StartsWith("ICA", StringComparison.OrdinalIgnoreCase))
             {
                 d.Sitzung = "Citrix ICA";
                 d.ClientName = WtsText(WTS_CLIENTNAME);
                 d.ClientIp = WtsAdresse();
                 d.ClientProtokoll = "HDX";
             }
-            else if (protokoll == 2 || raum.StartsWith("RDP", StringComparison.OrdinalIgnoreCase))
+            else if (protokoll == 2 || sitzungsname.StartsWith("RDP", StringComparison.OrdinalIgnoreCase))
             {
-                bool av = false;
+                bool avd = false;
                 try
                 {
                     using (RegistryKey kk = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\RDInfraAgent"))
-                        av = kk != null;
+                        avd = kk != null;
                 }
                 catch { }
-                d.Sitzung = av ? "AVD/Windows 365" : "RDP";
+                d.Sitzung = avd ? "AVD/Windows 365" : "RDP";
                 d.ClientName = WtsText(WTS_CLIENTNAME);
                 d.ClientIp = WtsAdresse();
                 d.ClientProtokoll = "RDP";
@@ -866,13 +866,13 @@ namespace WinTorravo
                     }
             }
             catch (Exception ex) { Protokoll.Einzelheit("SecurityCenter2: " + ex.Message); }
-            bool serverantwort = false, aktiv = false;
+            bool aktiv = false, aktuell = false;
             foreach (string s in liste)
             {
                 string[] t = s.Split('|');
-                if (t.Length == 3 && t[1] == "1") { serverantwort = true; if (t[2] == "1") aktiv = true; }
+                if (t.Length == 3 && t[1] == "1") { aktiv = true; if (t[2] == "1") aktuell = true; }
             }
-            if (gelesen) { aus = !serverantwort; alt = serverantwort && !aktiv; }
+            if (gelesen) { aus = !aktiv; alt = aktiv && !aktuell; }
 
             try
             {
@@ -1490,18 +1490,18 @@ namespace WinTorravo
             }
             l.Add(new Telefonzeile(18, T("Drucker"), druck, dstufe));
 
-            string len;
-            if (!d.LaufwerkeGelesen) len = fehlt;
-            else if (d.Laufwerke.Count == 0) len = T("keine");
+            string laufwerke;
+            if (!d.LaufwerkeGelesen) laufwerke = fehlt;
+            else if (d.Laufwerke.Count == 0) laufwerke = T("keine");
             else
             {
                 List<string> lt = new List<string>();
                 foreach (Netzlaufwerk z in d.Laufwerke)
                     lt.Add(z.Buchstabe + " " + (z.Ok ? "OK" : T("FEHLER") + " (" + z.Pfad + ")"));
-                len = string.Join(" · ", lt.ToArray());
+                laufwerke = string.Join(" · ", lt.ToArray());
                 foreach (Netzlaufwerk z in d.Laufwerke) if (!z.Ok) { lstufe = 4; merk.Add(new string[] { "4", Sprache.T("Laufwerk {0} fehlt", z.Buchstabe) }); }
             }
-            l.Add(new Telefonzeile(19, T("Laufwerke"), len, lstufe));
+            l.Add(new Telefonzeile(19, T("Laufwerke"), laufwerke, lstufe));
 
             string software = (d.Office.Length > 0 ? d.Office + (d.OfficeKanal.Length > 0 ? " (" + d.OfficeKanal + ")" : "") : T("Office nicht gefunden"))
                 + " · Teams " + (d.Teams.Length > 0 ? d.Teams : T("nicht gefunden"))
