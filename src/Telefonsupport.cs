@@ -118,8 +118,7 @@ namespace WinTorravo
             DateTime ende = DateTime.UtcNow.AddMilliseconds(ZEITGRENZE_MS);
             foreach (Thread t in ths)
             {
-                int rest = (int)(ende - DateTime.UtcNow).TotalMilliseconds;
-                if (!t.Join(Math.Max(0, rest))) lock (d.Offen) d.Offen.Add(t.Name);
+                if (!t.Join(Math.Max(0, (int)(ende - DateTime.UtcNow).TotalMilliseconds))) lock (d.Offen) d.Offen.Add(t.Name);
             }
             if (d.Offen.Count > 0)
                 Protokoll.Warn("Support-Info: nicht rechtzeitig gelesen: " + string.Join(", ", d.Offen.ToArray()));
@@ -918,8 +917,7 @@ namespace WinTorravo
             List<string> teile = new List<string>();
             try
             {
-                Type shellTyp = Type.GetTypeFromProgID("Shell.Application");
-                object shell = Activator.CreateInstance(shellTyp);
+                object shell = Activator.CreateInstance(Type.GetTypeFromProgID("Shell.Application"));
                 try
                 {
                     object ordner = shell.GetType().InvokeMember("NameSpace", BindingFlags.InvokeMethod, null, shell, new object[] { 17 });
@@ -1290,8 +1288,7 @@ namespace WinTorravo
                 start = d.Start.ToString("g", Sprache.Zahlen) + " (" + Vor(d.Start) + ")";
                 if (d.Schnellstart >= 0) start += " · " + T("Schnellstart") + ": " + T(d.Schnellstart == 1 ? "an" : "aus");
                 start += " · " + T("Neustart ausstehend") + ": " + T(d.Neustart ? "JA" : "nein");
-                TimeSpan betrieb = DateTime.Now - d.Start;
-                int tage = (int)betrieb.TotalDays;
+                int tage = (int)(DateTime.Now - d.Start).TotalDays;
                 if (d.Neustart) { startstufe = 3; merk.Add(new string[] { "3", T("Neustart ausstehend") }); }
                 if (tage >= 14) { startstufe = 3; merk.Add(new string[] { "3", Sprache.T("seit {0} Tagen kein Neustart", tage) }); }
             }
