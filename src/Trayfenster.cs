@@ -210,8 +210,8 @@ namespace WinTorravo
                 }
                 if (ereignis == WM_CONTEXTMENU)
                 {
-                    long x = (long)m.WParam, y = (long)(m.WParam.ToInt64() >> 16);
-                    tray.MenueZeigen(new Point((int)(short)x, (int)(short)y));
+                    long x = (long)m.WParam, y = m.WParam.ToInt64() >> 16;
+                    tray.MenueZeigen(new Point((short)x, (short)y));
                     return;
                 }
                 return;
