@@ -312,8 +312,8 @@ namespace WinTorravo
                                   sichtbar.R - sichtbar.L, sichtbar.B - sichtbar.T),
                     new Rectangle(0, 0, bw, bh));
                 if (sicht.Width > 0 && sicht.Height > 0 && (sicht.Width < bw || sicht.Height < bh))
-                    using (var zu = bild.Clone(sicht, bild.PixelFormat))
-                        zu.Save(pfad, System.Drawing.Imaging.ImageFormat.Png);
+                    using (var ausschnitt = bild.Clone(sicht, bild.PixelFormat))
+                        ausschnitt.Save(pfad, System.Drawing.Imaging.ImageFormat.Png);
                 else
                     bild.Save(pfad, System.Drawing.Imaging.ImageFormat.Png);
             }
