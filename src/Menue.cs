@@ -69,13 +69,13 @@ namespace WinTorravo
                 g.FillRectangle(pinsel, 0, 0, e.Item.Width, e.Item.Height);
             }
             Menueeintrag mt = e.Item.Tag as Menueeintrag;
-            bool k = mt != null && mt.Liste;
-            bool hervor = e.Item.Selected || (k && mt.Gewaehlt);
-            bool belegt = k ? mt.Gewaehlt : e.Item.Selected;
+            bool liste = mt != null && mt.Liste;
+            bool hervor = e.Item.Selected || (liste && mt.Gewaehlt);
+            bool belegt = liste ? mt.Gewaehlt : e.Item.Selected;
             if (!hervor) { return; }
             g.SmoothingMode = SmoothingMode.AntiAlias;
             // Liste: halber Pixelversatz
-            if (k) { g.PixelOffsetMode = PixelOffsetMode.Half; }
+            if (liste) { g.PixelOffsetMode = PixelOffsetMode.Half; }
             Thema.Fuelle(g, new RectangleF(Thema.F(4f), 1f, e.Item.Width - Thema.F(8f), e.Item.Height - 2f),
                 Thema.F(4f), Thema.FeldHover);
             if (belegt)
@@ -86,8 +86,8 @@ namespace WinTorravo
                     e.Item.Enabled ? Thema.Akzent : Thema.Text3);
             }
             // Tastaturfokus in der Klappliste: Rand des Eintrags in Textfarbe.
-            Klappliste bl = e.ToolStrip as Klappliste;
-            if (k && e.Item.Selected && bl != null && bl.Tastatur)
+            Klappliste klappliste = e.ToolStrip as Klappliste;
+            if (liste && e.Item.Selected && klappliste != null && klappliste.Tastatur)
             {
                 const float dick = 2f, halb = 1f, versatz = 1f;
                 Thema.Umriss(g, new RectangleF(Thema.F(2f) + versatz, halb,
