@@ -110,12 +110,12 @@ namespace WinTorravo
             {
                 int ring = a.Ring > 0 ? a.Ring : Manifest.Ring();
                 Manifest m;
-                string e = Aktualisierung.Entscheide(text, a.Zuletzt > DateTime.MinValue ? a.Zuletzt : Aktualisierung.Zuletzt(), ring, out m, out fehler);
+                string entscheidung = Aktualisierung.Entscheide(text, a.Zuletzt > DateTime.MinValue ? a.Zuletzt : Aktualisierung.Zuletzt(), ring, out m, out fehler);
                 if (m == null) { antwort = "abgelehnt: " + fehler; code = 4; }
                 else
                 {
-                    antwort = e + " " + Manifest.Text4(m.Version) + " (Ring " + ring + ", Rollout " + m.RolloutProzent + " %)";
-                    code = Array.IndexOf(ENTSCHEIDUNGEN, e);
+                    antwort = entscheidung + " " + Manifest.Text4(m.Version) + " (Ring " + ring + ", Rollout " + m.RolloutProzent + " %)";
+                    code = Array.IndexOf(ENTSCHEIDUNGEN, entscheidung);
                 }
             }
             Console.WriteLine(antwort);
@@ -157,12 +157,12 @@ namespace WinTorravo
             for (int i = 0; i < args.Length; i++)
             {
                 string s = args[i].ToLowerInvariant().TrimStart('/');
-                bool mw = i + 1 < args.Length;
+                bool mitWert = i + 1 < args.Length;
                 if (s == "-dienst" || s == "-konsole" || s == "-einrichten" || s == "-entfernen"
                     || s == "-beenden" || s == "-autostart" || s == "-autostart-weg" || s == "-starten")
                     a.Modus = s.Substring(1);
                 // -sofort 0/1
-                else if (s == "-sofort" && mw) { a.Sofort = args[++i].Trim() == "1"; }
+                else if (s == "-sofort" && mitWert) { a.Sofort = args[++i].Trim() == "1"; }
                 else if (s == "-still") a.Still = true;
                 else if (s == "-menue") a.Menue = true;
                 else if (s == "-einstellungen") a.EinstellungenBild = true;
@@ -170,18 +170,18 @@ namespace WinTorravo
                 else if (s == "-info") a.InfoBild = true;
                 else if (s == "-diagnose") a.DiagnoseBild = true;
                 else if (s == "-ausfuehrlich") a.Ausfuehrlich = true;
-                else if (s == "-bild" && mw) a.Bild = args[++i];
-                else if (s == "-bericht" && mw) a.Bericht = args[++i];
-                else if (s == "-update-pruefen" && mw) { a.Modus = "update-pruefen"; a.Datei = args[++i]; }
-                else if (s == "-erhoeht" && mw) { a.Modus = "erhoeht"; a.Befehl = args[++i]; }
+                else if (s == "-bild" && mitWert) a.Bild = args[++i];
+                else if (s == "-bericht" && mitWert) a.Bericht = args[++i];
+                else if (s == "-update-pruefen" && mitWert) { a.Modus = "update-pruefen"; a.Datei = args[++i]; }
+                else if (s == "-erhoeht" && mitWert) { a.Modus = "erhoeht"; a.Befehl = args[++i]; }
                 else if (s == "-einstellungen-erhoeht") { a.Modus = "einstellungen-erhoeht"; }
-                else if (s == "-zuletzt" && mw) { DateTime zv; if (DateTime.TryParseExact(args[++i], "yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out zv)) a.Zuletzt = zv; }
-                else if (s == "-ring" && mw) { int rv; if (int.TryParse(args[++i], out rv)) a.Ring = Math.Max(1, Math.Min(100, rv)); }
-                else if (s == "-reiter" && mw) { int rv; if (int.TryParse(args[++i], out rv)) a.Reiter = rv; }
-                else if (s == "-meldung" && mw) { int mv; if (int.TryParse(args[++i], out mv)) a.Meldung = Math.Max(0, Math.Min(4, mv)); }
-                else if (s == "-sprache" && mw) a.Sprache = args[++i].ToLowerInvariant();
-                else if (s == "-farbschema" && mw) a.Farbschema = args[++i].ToLowerInvariant();
-                else if (s == "-skalierung" && mw) { double sv; if (double.TryParse(args[++i].Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out sv) && sv > 0 && !double.IsInfinity(sv)) a.Skalierung = Math.Min(sv, GROESSTE_SKALIERUNG); }
+                else if (s == "-zuletzt" && mitWert) { DateTime zv; if (DateTime.TryParseExact(args[++i], "yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out zv)) a.Zuletzt = zv; }
+                else if (s == "-ring" && mitWert) { int rv; if (int.TryParse(args[++i], out rv)) a.Ring = Math.Max(1, Math.Min(100, rv)); }
+                else if (s == "-reiter" && mitWert) { int rv; if (int.TryParse(args[++i], out rv)) a.Reiter = rv; }
+                else if (s == "-meldung" && mitWert) { int mv; if (int.TryParse(args[++i], out mv)) a.Meldung = Math.Max(0, Math.Min(4, mv)); }
+                else if (s == "-sprache" && mitWert) a.Sprache = args[++i].ToLowerInvariant();
+                else if (s == "-farbschema" && mitWert) a.Farbschema = args[++i].ToLowerInvariant();
+                else if (s == "-skalierung" && mitWert) { double sv; if (double.TryParse(args[++i].Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out sv) && sv > 0 && !double.IsInfinity(sv)) a.Skalierung = Math.Min(sv, GROESSTE_SKALIERUNG); }
             }
             return a;
         }
