@@ -356,7 +356,7 @@ namespace ZenlaLia
 
         private void TippAus()
         {
-            if (Zeile.Helfer != null) try { Zeile.Helfer.Hide((IWin32Window)this); }
+            if (Zeile.Helfer != null) try { Zeile.Helfer.Hide(this); }
                 catch { }
         }
 
@@ -407,7 +407,7 @@ namespace ZenlaLia
             Form f = disposing ? FindForm() : null;
             bool lebt = f != null && !f.Disposing && !f.IsDisposed && f.IsHandleCreated;
             if (disposing && lebt && gesetzt.Length > 0 && Zeile.Helfer != null)
-                try { Zeile.Helfer.Hide((IWin32Window)this); Zeile.Helfer.SetToolTip(this, null); } catch { }
+                try { Zeile.Helfer.Hide(this); Zeile.Helfer.SetToolTip(this, null); } catch { }
             if (disposing) gesetzt = "";
             base.Dispose(disposing);
         }
@@ -429,31 +429,30 @@ namespace ZenlaLia
                 g.SmoothingMode = SmoothingMode.None;
             }
 
-            bool amainfall = anteil >= 0;
-            int untern = amainfall ? Thema.S(20f) : bh;
-            int oben = amainfall ? Thema.S(3f) : 0;                                 // mit Balken steht die Schrift oben
+            bool mitBalken = anteil >= 0;
+            int hoehe = mitBalken ? Thema.S(20f) : bh;
+            int oben = mitBalken ? Thema.S(3f) : 0;                                 // mit Balken steht die Schrift oben
             if (bild.Length > 0)
-            { float s = Thema.F(16f); Piktogramm.Male(g, bild, new RectangleF(Thema.F(9f), oben + (untern - s) / 2f, s, s), Thema.Text2, Math.Max(1.2f, Thema.F(1.4f))); }
-            Thema.Schreibe(g, Text ?? "", Font, new Rectangle(Links, oben, Thema.S(Beschriftungsbreite) - Thema.S(4f), untern), Thema.Text2, false, false);
+            { float s = Thema.F(16f); Piktogramm.Male(g, bild, new RectangleF(Thema.F(9f), oben + (hoehe - s) / 2f, s, s), Thema.Text2, Math.Max(1.2f, Thema.F(1.4f))); }
+            Thema.Schreibe(g, Text ?? "", Font, new Rectangle(Links, oben, Thema.S(Beschriftungsbreite) - Thema.S(4f), hoehe), Thema.Text2, false, false);
 
             if (warn)
             {
                 g.SmoothingMode = SmoothingMode.AntiAlias;
                 float w = Thema.F(8f);
                 using (var p = new SolidBrush(Thema.Warn))
-                    g.FillEllipse(p, Wertlinks - Thema.F(14f), oben + (untern - w) / 2f, w, w);
+                    g.FillEllipse(p, Wertlinks - Thema.F(14f), oben + (hoehe - w) / 2f, w, w);
                 g.SmoothingMode = SmoothingMode.None;
             }
-            Thema.Schreibe(g, wert, Font, new Rectangle(Wertlinks, oben, Wertbreite, untern), Thema.Text, false, false);
+            Thema.Schreibe(g, wert, Font, new Rectangle(Wertlinks, oben, Wertbreite, hoehe), Thema.Text, false, false);
 
-            if (amainfall)                                              // Anteilsbalken unter der Zeile
+            if (mitBalken)                                              // Anteilsbalken unter der Zeile
             {
                 g.SmoothingMode = SmoothingMode.AntiAlias;
                 float bh2 = Thema.F(4f);
-                float by = oben + untern + Thema.F(1f);
+                float by = oben + hoehe + Thema.F(1f);
                 int bx = Links + Thema.S(Beschriftungsbreite), bwid = Math.Max(1, Width - bx - Thema.S(kopierbar ? 24 : 10));
-                var k = new RectangleF(bx, by, bwid, bh2);
-                Thema.Fuelle(g, k, bh2 / 2f, Thema.Balken);
+                Thema.Fuelle(g, new RectangleF(bx, by, bwid, bh2), bh2 / 2f, Thema.Balken);
                 float f = bwid * anteil / 100f;
                 if (f > 0.5f) Thema.Fuelle(g, new RectangleF(bx, by, f, bh2), bh2 / 2f, warn ? Thema.Warn : Thema.Akzent);
                 g.SmoothingMode = SmoothingMode.None;
