@@ -175,12 +175,12 @@ namespace ZenlaLia
         {
             Graphics g = e.Graphics;
             int w = Width, h = Height;
-            Color rundHinter = Thema.Grund(this); // Kartenringe liegen auf Seitenhintergrund/Kachelreihe
-            using (var fuellung = new SolidBrush(rundHinter))
+            Color hintergrund = Thema.Grund(this); // Kartenringe liegen auf Seitenhintergrund/Kachelreihe
+            using (var fuellung = new SolidBrush(hintergrund))
                 g.FillRectangle(fuellung, 0, 0, w, h);
 
             Color flaeche = Thema.Feld, rahmen = Thema.FeldRand, schrift = Thema.Text;
-            Color bild2 = art == 4 ? Thema.Akzent : art == 3 ? Thema.Fehler : Thema.Text;
+            Color bildfarbe = art == 4 ? Thema.Akzent : art == 3 ? Thema.Fehler : Thema.Text;
 
             if (Aktiv)
             {
@@ -190,10 +190,10 @@ namespace ZenlaLia
             else
             {
                 // Sperre: Gesperrt, nicht abgestuerzt.
-                flaeche = Sperre.Flaeche(flaeche, rundHinter);
-                rahmen = Sperre.Flaeche(rahmen, rundHinter);
+                flaeche = Sperre.Flaeche(flaeche, hintergrund);
+                rahmen = Sperre.Flaeche(rahmen, hintergrund);
                 schrift = Sperre.Schrift(schrift, flaeche);
-                bild2 = schrift;
+                bildfarbe = schrift;
             }
 
             g.SmoothingMode = SmoothingMode.AntiAlias;
@@ -218,7 +218,7 @@ namespace ZenlaLia
             float psz = Thema.F(22);
             if (bild.Length > 0)
                 Piktogramm.Male(g, bild,
-                    new RectangleF((w - psz) / 2f, Thema.F(einzeilig ? 12 : 6), psz, psz), bild2, Math.Max(1.3f, Thema.F(1.6f)));
+                    new RectangleF((w - psz) / 2f, Thema.F(einzeilig ? 12 : 6), psz, psz), bildfarbe, Math.Max(1.3f, Thema.F(1.6f)));
 
             if (schild.Length > 0)
             {

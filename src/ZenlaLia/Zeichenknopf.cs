@@ -151,8 +151,8 @@ namespace ZenlaLia
         protected override void OnPaint(PaintEventArgs e)
         {
             Graphics g = e.Graphics;
-            Color haupt = Thema.Grund(this); // Kachelhintergrund
-            using (var fuellung = new SolidBrush(haupt))
+            Color grund = Thema.Grund(this); // Kachelhintergrund
+            using (var fuellung = new SolidBrush(grund))
                 g.FillRectangle(fuellung, 0, 0, Width, Height);
             g.SmoothingMode = SmoothingMode.AntiAlias;
             if (ueber && Aktiv)
@@ -163,7 +163,7 @@ namespace ZenlaLia
             if (Focused && ShowFocusCues)
                 Sperre.Fokus(g, new RectangleF(1.5f, 1.5f, Width - 3f, Height - 3f), Thema.F(4));
             float psz = Thema.F(18);
-            Color f = !Aktiv ? Sperre.Schrift(Thema.Text, haupt) : ueber ? Thema.Akzent : Thema.Text2;
+            Color f = !Aktiv ? Sperre.Schrift(Thema.Text, grund) : ueber ? Thema.Akzent : Thema.Text2;
 
             if (glyphe != '\0' && Systemzeichen.Da)
             {
