@@ -134,14 +134,14 @@ namespace ZenlaLia
         protected override void OnKeyDown(KeyEventArgs e)
         {
             base.OnKeyDown(e);
-            int n = items.Count, d = auswahl;
+            int n = items.Count, neu = auswahl;
             if (n == 0 || e.Modifiers != Keys.None) return;
-            if ((e.KeyCode == Keys.Left || e.KeyCode == Keys.Up) && d > 0) d--;
-            else if ((e.KeyCode == Keys.Right || e.KeyCode == Keys.Down) && d < n - 1) d++;
-            else if (e.KeyCode == Keys.Home) d = 0;
-            else if (e.KeyCode == Keys.End) d = n - 1;
+            if ((e.KeyCode == Keys.Left || e.KeyCode == Keys.Up) && neu > 0) neu--;
+            else if ((e.KeyCode == Keys.Right || e.KeyCode == Keys.Down) && neu < n - 1) neu++;
+            else if (e.KeyCode == Keys.Home) neu = 0;
+            else if (e.KeyCode == Keys.End) neu = n - 1;
             else return;
-            SelectedIndex = d;
+            SelectedIndex = neu;
             e.Handled = true;
         }
 
