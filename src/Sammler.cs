@@ -218,13 +218,13 @@ namespace WinTorravo
                     Thread.Sleep(400);
                     Touchgeraet t = Touch.Finde();
                     bool jetzt = t != null && t.Aktiv;
-                    bool klappts = code == 0 || code == 3;
+                    bool klappts = code == Erhoehung.OK || code == Erhoehung.NEUSTART;
                     string was = Erhoehung.Grund(code, "touch", grund);
                     Protokoll.Info("Touch " + (an ? "ein" : "aus") + " über UAC: Exitcode " + code + (was.Length > 0 ? " " + was : "") + ", jetzt " + (jetzt ? "ein" : "aus"));
                     if (klappts)
                         Melde(m, "Touch-Display: " + Sprache.T(jetzt ? "Ein" : "Aus") + (was.Length > 0 ? " · " + Sprache.T(was) : ""), was.Length > 0 || jetzt != an ? 3 : 2, true);
                     else
-                        Melde(m, "Touch-Display: " + Sprache.T(was), code == -2 ? 3 : 4, true);
+                        Melde(m, "Touch-Display: " + Sprache.T(was), code == Erhoehung.ABGEBROCHEN ? 3 : 4, true);
                     return;
                 }
                 Dictionary<string, object> erg = Rohr.FrageSicher("touch.set", new Dictionary<string, object>() { { "an", an } }, 35000);
@@ -281,7 +281,7 @@ namespace WinTorravo
                     wie = "UAC";
                     string grund;
                     int code = Erhoehung.Starte("-erhoeht intune-sync", fenster, 60000, out grund);
-                    gestartetOk = code == 0; fehlt = Erhoehung.Grund(code, "intune", grund);
+                    gestartetOk = code == Erhoehung.OK; fehlt = Erhoehung.Grund(code, "intune", grund);
                 }
                 Protokoll.Info("Intune-Sync: Benutzer " + (!ime ? "ohne IME" : fertig ? "ok" : benutzer) + ", Gerät " + (gestartetOk ? "ok" : fehlt) + " (" + wie + (gestartet.Length > 0 && wie != "Sitzung" ? ", Sitzung: " + gestartet : "") + ")");
                 if (!gestartetOk && !fertig)
