@@ -349,8 +349,7 @@ namespace WinTorravo
         // Tag und Monat, mit dem Jahr nur wenn es ein anderes ist.
         static string Datumkurz(DateTime t)
         {
-            int jahr = t.Year;
-            if (jahr != DateTime.Today.Year) return t.ToString("d", Sprache.Zahlen);
+            if (t.Year != DateTime.Today.Year) return t.ToString("d", Sprache.Zahlen);
             string muster = Sprache.Zahlen.DateTimeFormat.ShortDatePattern.Replace("yyyy", "").Replace("yy", "").Trim(new[] { '/', '-', ' ' });
             if (muster.Length < 2) return t.ToString("d", Sprache.Zahlen);
             return t.ToString(muster, Sprache.Zahlen);
