@@ -262,8 +262,7 @@ namespace WinTorravo {
             ZenlaLia.Thema.Fuelle(g, f, ZenlaLia.Thema.F(4), flaeche);
             bool fokus = (Focused && ShowFocusCues || offen) && Enabled;
             if (fokus) {
-                var r = ZenlaLia.Thema.F(1.5f);
-                var u = Math.Max(2f, r);
+                var u = Math.Max(2f, ZenlaLia.Thema.F(1.5f));
                 g.PixelOffsetMode = PixelOffsetMode.Half;
                 ZenlaLia.Thema.Umriss(g,
                     new RectangleF(u / 2f, u / 2f, Width - u, Height - u),
