@@ -123,7 +123,7 @@ namespace WinTorravo {
                 a.Click += (q, r) => { Focus(); if (AktionGewaehlt != null) AktionGewaehlt(this, EventArgs.Empty); };
                 Menueeintrag k = new Menueeintrag();
                 k.Liste = true;
-                k.Zeichen = AktionGesperrt.Length > 0 ? '\uE72E' : HINZUFUEGEN;
+                k.Zeichen = AktionGesperrt.Length > 0 ? ZenlaLia.Schlosszeichen.ZEICHEN : HINZUFUEGEN;
                 a.Tag = k;
                 if (AktionGesperrt.Length > 0) {
                     a.ToolTipText = AktionGesperrt;
