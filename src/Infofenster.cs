@@ -34,10 +34,10 @@ namespace WinTorravo
             Controls.Add(schalter);
             y += 24;
 
-            var copy = (Zeile)Bau.NeuText("© " + DateTime.Now.Year + " IxreTor GmbH, Musterstadt",
+            var vermerk = (Zeile)Bau.NeuText("© " + DateTime.Now.Year + " IxreTor GmbH, Musterstadt",
                 "leise", 11.5);
-            Bau.Platz(copy, R, y, B - 2 * R, 20);
-            Controls.Add(copy);
+            Bau.Platz(vermerk, R, y, B - 2 * R, 20);
+            Controls.Add(vermerk);
             y += 40;
 
             // der Verweis links im Fuß
