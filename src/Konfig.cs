@@ -199,8 +199,7 @@ namespace WinTorravo
             }
             catch (Exception e)
             {
-                Konfig doch = new Konfig { Vorhanden = d.Vorhanden, Stand = d.Stand, Fehler = e.Message };
-                return doch;
+                return new Konfig { Vorhanden = d.Vorhanden, Stand = d.Stand, Fehler = e.Message };
             }
             return d;
         }
