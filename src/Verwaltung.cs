@@ -356,13 +356,12 @@ namespace WinTorravo
                     new object[] { name });
                 aufg.GetType().InvokeMember("Run",
                     System.Reflection.BindingFlags.InvokeMethod, null, aufg,
-                    new object[] { (object)Type.Missing });
+                    new object[] { Type.Missing });
                 return "";
             }
             catch (Exception ex)
             {
-                Exception i = ex.InnerException ?? ex;
-                return "Aufgabe " + name + ": " + i.Message;
+                return "Aufgabe " + name + ": " + (ex.InnerException ?? ex).Message;
             }
             finally
             {
