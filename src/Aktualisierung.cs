@@ -351,7 +351,7 @@ namespace WinTorravo
             string fehler;
             byte[] roh = Lade(Manifest.QUELLE, Manifest.HOECHSTENS_BYTES + 1, null, out fehler);
             Manifest m = null;
-            string e = roh == null ? "" : Entscheide(Encoding.UTF8.GetString(roh), Zuletzt(), Manifest.Ring(), out m, out fehler);
+            string entscheidung = roh == null ? "" : Entscheide(Encoding.UTF8.GetString(roh), Zuletzt(), Manifest.Ring(), out m, out fehler);
             lock (schloss) schluessel = m == null ? "" : m.SchluesselId;
             if (m == null)
             {
@@ -360,8 +360,8 @@ namespace WinTorravo
                 return;
             }
             string version = Manifest.Text4(m.Version);
-            Protokoll.Info("Update: " + e + " " + version + " (" + md + ")");
-            if (e != "neuer") { Setze("aktuell", "", e == "aktuell" ? "" : e); return; }
+            Protokoll.Info("Update: " + entscheidung + " " + version + " (" + md + ")");
+            if (entscheidung != "neuer") { Setze("aktuell", "", entscheidung == "aktuell" ? "" : entscheidung); return; }
             if (md == "notify") { Setze("verfuegbar", version, ""); return; }
 
             Setze("laedt", version, "");
