@@ -29,10 +29,10 @@ namespace WinTorravo
             var k = Konfig.LiesGeschuetzt();
             if (k.Fremd)
             {
-                string sitz = k.Besitzer + "|" + k.Stand.Ticks.ToString(System.Globalization.CultureInfo.InvariantCulture);
-                if (sitz != fremdGemeldet)
+                string kennung = k.Besitzer + "|" + k.Stand.Ticks.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                if (kennung != fremdGemeldet)
                 {
-                    fremdGemeldet = sitz;
+                    fremdGemeldet = kennung;
                     Protokoll.Warn("config.json gehört weder SYSTEM noch den Administratoren (Besitzer " + k.Besitzer + "): der Dienst nutzt die Vorgaben");
                 }
             }
