@@ -171,8 +171,8 @@ namespace WinTorravo
         public static string Diagnosetext()
         {
             Touchgeraet g = Finde();
-            int fingerG = WindowsTouchpunkte;
-            string fingerText = fingerG > 0 ? "Windows: " + fingerG + " Touchpunkte" : "Windows: kein Touch";
+            int touchpunkte = WindowsTouchpunkte;
+            string fingerText = touchpunkte > 0 ? "Windows: " + touchpunkte + " Touchpunkte" : "Windows: kein Touch";
             if (Remote)
             {
                 fingerText += " (Remotesitzung: Touch des Endgeräts)";
