@@ -152,8 +152,8 @@ namespace WinTorravo
             // Geräte-Liste vor Hersteller-Liste.
             foreach (Dictionary<string, object> g in geraete)
             {
-                string firma2 = Wert(g, "manufacturer"), feld = Wert(g, "field"), muster = Wert(g, "match");
-                if (firma2.Length > 0 && !Passt(firma2, firma)) continue;
+                string firmaMuster = Wert(g, "manufacturer"), feld = Wert(g, "field"), muster = Wert(g, "match");
+                if (firmaMuster.Length > 0 && !Passt(firmaMuster, firma)) continue;
                 if (!Passt(muster, Feld(roh, feld.Length > 0 ? feld : "SystemProductName"))) continue;
                 erg.Anzeige = Glatt(Wert(g, "display"));
                 erg.Hersteller = firma;
@@ -197,7 +197,7 @@ namespace WinTorravo
                         break;
                     }
                     if (erg.Modell.Length == 0) erg.Modell = erster;
-                    foreach (object paar in Liste2(h, "replace"))
+                    foreach (object paar in Elemente(h, "replace"))
                     {
                         object[] p = paar as object[];
                         if (p != null && p.Length >= 2)
@@ -218,7 +218,7 @@ namespace WinTorravo
         }
 
         // Alle Elemente einer Liste, ohne festen Cast der Elemente.
-        private static List<object> Liste2(Dictionary<string, object> t, string name)
+        private static List<object> Elemente(Dictionary<string, object> t, string name)
         {
             List<object> erg = new List<object>();
             object o;
