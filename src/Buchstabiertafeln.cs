@@ -106,10 +106,10 @@ namespace WinTorravo
                     json = r.ReadToEnd();
 
                 var wurzel = new JavaScriptSerializer().DeserializeObject(json) as Dictionary<string, object>;
-                object tische;
-                if (wurzel != null && wurzel.TryGetValue("tables", out tische) && tische is System.Collections.IEnumerable)
+                object liste;
+                if (wurzel != null && wurzel.TryGetValue("tables", out liste) && liste is System.Collections.IEnumerable)
                 {
-                    foreach (object o in (System.Collections.IEnumerable)tische)
+                    foreach (object o in (System.Collections.IEnumerable)liste)
                     {
                         var roh = o as Dictionary<string, object>;
                         if (roh == null) continue;
