@@ -429,9 +429,9 @@ namespace WinTorravo
                 Aktualisiere();
             };
             Controls.Add(aktualisierenKnopf);
-            fuss = (ZenlaLia.Zeile)Bau.NeuText("", "schwach", P);
+            fuss = (ZenlaLia.Zeile)Bau.NeuText("", "schwach", 12);
             Controls.Add(fuss);
-            diagnose = Bau.NeuVerweis(T("Diagnose"), "akzent", P, true);
+            diagnose = Bau.NeuVerweis(T("Diagnose"), "akzent", 12, true);
             diagnose.Click += delegate { Diagnose(); };
             Controls.Add(diagnose);
             zahnrad = new ZenlaLia.Zeichenknopf { Bild = "konfig", Glyphe = Systemzeichen.EINSTELLUNGEN, Schild = Tray.EinstellungenMitUac };
@@ -1204,7 +1204,7 @@ namespace WinTorravo
                     Bau.Platz(k, EINZUG + (n % spalten) * (breite + LUECKE), ky, breite, KACHEL);
                     kk.Controls.Add(k);
                     kacheln[plan.Schluessel] = k;
-                    if (n % spalten == spalten - 1 || n == kList.Count - 1) ky += KOPF;
+                    if (n % spalten == spalten - 1 || n == kList.Count - 1) ky += KACHEL + LUECKE;
                     n++;
                 }
                 ky += 4;
@@ -1284,7 +1284,7 @@ namespace WinTorravo
                     kk.Controls.Add(nachZeile);
                     ky += 30;
 
-                    deckelWahl = Bau.NeuSegmente(P);
+                    deckelWahl = Bau.NeuSegmente(12);
                     deckelWahl.Items.Add(T("Wie Windows"));
                     deckelWahl.Items.Add(Sprache.T("Nach {0} Min.", dw.Minuten));
                     deckelWahl.Items.Add(T("Weiterlaufen"));
@@ -1372,7 +1372,7 @@ namespace WinTorravo
             if (y == 0)
             {
                 // keine Karte sichtbar, der Reiter kann trotzdem da sein
-                Label l = (ZenlaLia.Zeile)Bau.NeuText(T("Nicht freigeschaltet"), "schwach", P);
+                Label l = (ZenlaLia.Zeile)Bau.NeuText(T("Nicht freigeschaltet"), "schwach", 12);
                 Bau.Platz(l, EINZUG, 0, w - 2 * EINZUG, ZEILE);
                 p.Controls.Add(l);
                 y = 34;
@@ -1612,7 +1612,7 @@ namespace WinTorravo
             Bau.Platz(telefonBuch, w - REITER, 6, REITER, 20);
             p.Controls.Add(telefonBuch);
             double bw = kw + sw + 8;
-            telefonBuchText = (ZenlaLia.Zeile)Bau.NeuText(T("Buchstabieren"), "text", P, false, false, true);
+            telefonBuchText = (ZenlaLia.Zeile)Bau.NeuText(T("Buchstabieren"), "text", 12, false, false, true);
             Bau.Platz(telefonBuchText, bw, 0, Math.Max(10, w - 4 * P - bw), KNOPF);
             p.Controls.Add(telefonBuchText);
             telefonOben = REITER;
