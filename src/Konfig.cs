@@ -12,7 +12,7 @@ namespace WinTorravo
     // alles wie bisher. Fehlerhafte Werte fallen auf den Vorgabewert zurück.
     public class Konfig
     {
-        // Trennzeichen für Dezimalzahlen unabhängig vom Rechner-Stammdatum.
+        // Trennzeichen für Dezimalzahlen unabhängig vom Gebietsschema des Rechners.
         static readonly CultureInfo INV = CultureInfo.InvariantCulture;
 
         // Pfad an EINER Stelle.

@@ -103,7 +103,7 @@ namespace WinTorravo
             List<Thread> ths = new List<Thread>();
             Los(ths, "Geraet", false, delegate { Wmi(d); });
             Los(ths, "Sitzung", false, delegate { Sitzung(d, k); Benutzer(d); });
-            Los(ths, "Netz", false, delegate { Netzteil(d, k); });
+            Los(ths, "Netz", false, delegate { Netzwerk(d, k); });
             Los(ths, "Updates", false, delegate { Updates(d); });
             Los(ths, "Ereignisse", false, delegate { Ereignisse(d); });
             Los(ths, "Zeit", false, delegate { Zeit(d, k); });
@@ -386,7 +386,7 @@ namespace WinTorravo
             return liste;
         }
 
-        private static void Netzteil(Supportdaten d, Konfig k)
+        private static void Netzwerk(Supportdaten d, Konfig k)
         {
             List<Verbindung> alle = Netz.Lies(k);
             d.Netz = alle;
