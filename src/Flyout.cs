@@ -1609,7 +1609,7 @@ namespace WinTorravo
             telefonBuch.Setze(buchstabieren);
             telefonBuch.AccessibleName = T("Buchstabieren");
             telefonBuch.Geschaltet += delegate { buchstabieren = telefonBuch.An; TelefonZeigen(true); };
-            Bau.Platz(telefonBuch, w - REITER, 6, REITER, 20);
+            Bau.Platz(telefonBuch, w - 40, 6, 40, 20);
             p.Controls.Add(telefonBuch);
             double bw = kw + sw + 8;
             telefonBuchText = (ZenlaLia.Zeile)Bau.NeuText(T("Buchstabieren"), "text", 12, false, false, true);
